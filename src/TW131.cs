@@ -1,0 +1,91 @@
+using System;
+using System.Reflection;
+using static io.api.ioComponent;
+
+namespace io.api
+{
+	public class TW131 : TokenIn
+	{
+
+		/// <summary>
+		/// Holds the last frame so Parse can flag a repeat.
+		/// </summary>
+		private byte[] prevDataInput { get; set; }
+
+		public TW131()
+		{
+			ID = DeviceID.TW131;
+			Part = PartType.TW131;
+		}
+		/// <summary>
+		/// Builds the acknowledgement. It echoes byte 0, takes 128 off the ID byte, copies the four
+		/// timestamp bytes to indices 2 to 5, and reuses the received tail byte.
+		/// </summary>
+		public string TokenInConfirm(byte[] dataInput)
+		{
+			try
+			{
+				byte[] buffer = new byte[IO.DataLength];
+				buffer[0] = dataInput[0];
+				buffer[1] = (Byte)((int)dataInput[1] - 128);
+				buffer[2] = dataInput[IO.IndexDataTail - 5];
+				buffer[3] = dataInput[IO.IndexDataTail - 4];
+				buffer[4] = dataInput[IO.IndexDataTail - 3];
+				buffer[5] = dataInput[IO.IndexDataTail - 2];
+				
+				buffer[IO.IndexDataTail - 1] = ioBoard.GetCheckSum(buffer);
+				buffer[IO.IndexDataTail] = dataInput[IO.IndexDataTail];
+
+				IO.Port.Write(buffer, 0, buffer.Length);
+				string dataOutput = BitConverter.ToString(buffer);
+				Log.Write(dataOutput);
+				return dataOutput;
+			}
+			catch (Exception ex)
+			{
+				CatchException(ex, MethodBase.GetCurrentMethod(), dataInput);
+				return ex.Message;
+			}
+		}
+
+		public override string Enable()
+		{
+			return IO.turnOn(Flag.tokenIn);
+		}
+
+		public override string Disable()
+		{
+			return IO.turnOff(Flag.tokenIn);
+		}
+
+		public override string Check()
+		{
+			return IO.checkComponent();
+		}
+
+		public override JsonReply Parse(byte[] dataInput)
+		{
+			JsonReply reply = new JsonReply();
+			reply.success = true;
+			reply.action = "134";
+			try
+			{
+				reply.action = "130";
+				// Object.Equals on arrays compares references, so a repeat is flagged only when
+				// the very same array instance is passed again.
+				bool isRepeat = Object.Equals(prevDataInput, dataInput);
+				prevDataInput = dataInput;
+				reply.data.Add("repeat", isRepeat.ToString());
+				reply.data.Add("cmd_reply", TokenInConfirm(dataInput));
+				reply.data.Add("time", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.ffff"));
+				JsonReply.GetTimeStamp(ref reply, dataInput);
+				return reply;
+			}
+			catch (Exception ex)
+			{
+				CatchException(ex, MethodBase.GetCurrentMethod(), dataInput);
+				return reply;
+			}
+		}
+	}
+}
