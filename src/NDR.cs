@@ -212,10 +212,9 @@ namespace io.api
 		{
 			try
 			{
-				// The length byte says two, but only one payload byte follows before the checksum.
 				byte[] ictData = new byte[7];
 				ictData[0] = 0x09;
-				ictData[1] = 0x02;
+				ictData[1] = 0x01;
 				ictData[2] = 0x01;
 				ictData[3] = 0x00;
 				ictData[4] = 56;
@@ -237,7 +236,7 @@ namespace io.api
 			{
 				byte[] ictData = new byte[7];
 				ictData[0] = 0x09;
-				ictData[1] = 0x02;
+				ictData[1] = 0x01;
 				ictData[2] = 0x01;
 				ictData[3] = 0x00;
 				ictData[4] = 57;
@@ -380,10 +379,8 @@ namespace io.api
 										reply.action = "163";
 										BoxStatus up = (BoxStatus) nData[5];
 										BoxStatus dn = (BoxStatus) nData[6];
-										// The up and down keys receive the swapped values, byte 6
-										// under up and byte 5 under down.
-										reply.data.Add("up", dn.ToString());
-										reply.data.Add("down", up.ToString());
+										reply.data.Add("up", up.ToString());
+										reply.data.Add("down", dn.ToString());
 										break;
 									case 6:
 										reply.action = "166";

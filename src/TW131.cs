@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Reflection;
 using static io.api.ioComponent;
 
@@ -50,12 +51,12 @@ namespace io.api
 
 		public override string Enable()
 		{
-			return IO.turnOn(Flag.tokenIn);
+			return IO.turnOn(Flag.TOKEN_IN_ENABLE);
 		}
 
 		public override string Disable()
 		{
-			return IO.turnOff(Flag.tokenIn);
+			return IO.turnOff(Flag.TOKEN_IN_ENABLE);
 		}
 
 		public override string Check()
@@ -71,9 +72,8 @@ namespace io.api
 			try
 			{
 				reply.action = "130";
-				// Object.Equals on arrays compares references, so a repeat is flagged only when
-				// the very same array instance is passed again.
-				bool isRepeat = Object.Equals(prevDataInput, dataInput);
+				// A frame the board sends again carries the same bytes, time stamp included.
+				bool isRepeat = prevDataInput != null && prevDataInput.SequenceEqual(dataInput);
 				prevDataInput = dataInput;
 				reply.data.Add("repeat", isRepeat.ToString());
 				reply.data.Add("cmd_reply", TokenInConfirm(dataInput));

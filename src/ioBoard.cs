@@ -583,7 +583,7 @@ namespace io.api
                     callBackEvent(json);
 
                 var logData2 = BitConverter.ToString(data.ToArray()).Replace('-', ' ');
-                this.Log.Write(logData2, recvTime:thrdArgData.ReciveTime.Ticks);
+                this.Log.Write(logData2, timeTicks:thrdArgData.ReciveTime.Ticks);
 
             }
             catch (Exception e)
@@ -699,7 +699,7 @@ namespace io.api
                 int timeOut = 100000;
                 // After hello, spins for up to 100000 yields until the board reports a product
                 // type.
-                while (ProductSwitch() == ProductType.NONE && timeOut-- > 0)
+                while (ProductSwitch() == ProductType.None && timeOut-- > 0)
                     Thread.Yield();
             }
             catch (Exception e)

@@ -164,7 +164,7 @@ namespace io.api
         /// Sent as a Hello-coded frame with sub-command 0x01 inside the encrypted block. The board
         /// answers with 00 00 01 01 in bytes 2 to 5, which Parse turns into Enabled = true.
         /// </summary>
-        public string Enable()
+        public override string Enable()
         {
             try
             {
@@ -204,7 +204,7 @@ namespace io.api
         /// Same frame as Enable but with sub-command 0x02. Parse matches the reply 00 00 02 02 and
         /// sets Enabled = false.
         /// </summary>
-        public string Disable()
+        public override string Disable()
         {
             try
             {

@@ -174,8 +174,7 @@ namespace Log
 
                 foreach (string name in dirNames)
                 {
-                    //                        (資料夾路徑    , 取代            )   
-                    string str2Datetime = name.Replace(Folder + "\\", "");
+                    string str2Datetime = Path.GetFileName(name);
 
                     // Only the last path segment is parsed, with the current culture. Names that
                     // fail to parse are never deleted.
