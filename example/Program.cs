@@ -58,6 +58,8 @@ namespace Example
                     Console.WriteLine("error: " + (ex.InnerException ?? ex).Message);
                 }
             }
+            (Targets.TryGetValue("board", out object boardTarget) ? boardTarget as ioBoard : null)?.close();
+            (Targets.TryGetValue("printer", out object printerTarget) ? printerTarget as Printer : null)?.Close();
         }
 
         /// <summary>

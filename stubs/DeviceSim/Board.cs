@@ -278,12 +278,13 @@ namespace DeviceSim
         {
             if ((Flags & (ushort)ioComponent.Flag.TOKEN_IN_ENABLE) == 0) return;
             byte[] stamp = BitConverter.GetBytes(Stamp());
-            pendingToken = lost ? new byte[4] { 0xFF, 0xFF, 0xFF, 0xFF } : stamp;
+            byte[] pending = lost ? new byte[4] { 0xFF, 0xFF, 0xFF, 0xFF } : stamp;
+            pendingToken = pending;
             byte[] frame = Send(0x90, null, 0, stamp);
             new Thread(() =>
             {
                 Thread.Sleep(500);
-                if (pendingToken != null)
+                if (pendingToken == pending)
                 {
                     pendingToken = null;
                     Write(frame);

@@ -16,9 +16,11 @@ namespace DeviceSim
         private readonly SerialPort port;
         private readonly Thread reader;
         private volatile bool running = true;
+        private readonly string linkPath;
 
         public Cable(string path, Action<byte[]> received)
         {
+            linkPath = path;
             string simPath = Path.Combine(Path.GetTempPath(), "devsim-" + Guid.NewGuid().ToString("N"));
             if (File.Exists(path))
                 File.Delete(path);
@@ -67,6 +69,7 @@ namespace DeviceSim
             reader.Join(500);
             try { port.Close(); } catch (Exception) { }
             try { if (!socat.HasExited) socat.Kill(); socat.WaitForExit(1000); } catch (Exception) { }
+            try { File.Delete(linkPath); } catch (Exception) { }
         }
     }
 
