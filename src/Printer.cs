@@ -10,9 +10,9 @@ namespace io.api
     public class Printer
     {
         /// <summary>
-        /// Sent after every paper check; this is not the ESC @ initialise that Initialize sends.
+        /// ESC @, sent after every paper check to reset the printer's modes.
         /// </summary>
-        private const string RESET = "ᭀ";
+        private const string RESET = ESC + "@";
         private const string ESC = "\x1B";
         private const string GS = "\x1D";
         /// <summary>

@@ -13,6 +13,7 @@ namespace DeviceSim
             switch (name)
             {
                 case "board": return new Board(options);
+                case "printer": return new ReceiptPrinter();
                 default: throw new ArgumentException("unknown stand-in " + name);
             }
         }

@@ -152,7 +152,7 @@ namespace io.api.Tests
                 Assert.Contains(Directory.GetFiles(Path.Combine(rig.Dir, "Log", "ioBoard"), "*", SearchOption.AllDirectories), f => f.EndsWith("_ChkSum.txt"));
 
                 frame[30] = 0x74;
-                rig.Sim.Control("raw " + string.Concat(Enumerable.Repeat(System.BitConverter.ToString(frame) + " ", 25)));
+                rig.Sim.Control("raw " + string.Concat(Enumerable.Repeat(System.BitConverter.ToString(frame) + " ", 300)));
                 rig.Wait("096");
             }
         }
