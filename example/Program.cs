@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using io.api;
+using io.api.innovative;
 
 namespace Example
 {
@@ -38,6 +39,18 @@ namespace Example
                     Targets["nde"] = devices[3];
                     Targets["ndr"] = devices[4];
                 }
+                else if (kv[0] == "nv200")
+                {
+                    var validator = new nv200(kv[1]);
+                    validator.callBackEvent = json => Console.WriteLine(json);
+                    Targets["nv200"] = validator;
+                }
+                else if (kv[0] == "hopper")
+                {
+                    var hopper = new smartHopper(kv[1]);
+                    hopper.callBackEvent = json => Console.WriteLine(json);
+                    Targets["smarthopper"] = hopper;
+                }
                 else if (kv[0] == "printer")
                 {
                     var printer = new Printer(kv[1]);
@@ -59,6 +72,7 @@ namespace Example
                 }
             }
             (Targets.TryGetValue("board", out object boardTarget) ? boardTarget as ioBoard : null)?.close();
+            (Targets.TryGetValue("nv200", out object validatorTarget) ? validatorTarget as nv200 : null)?.stop();
             (Targets.TryGetValue("printer", out object printerTarget) ? printerTarget as Printer : null)?.Close();
         }
 

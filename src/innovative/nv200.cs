@@ -292,8 +292,8 @@ namespace io.api.innovative
 
         /// <summary>
         /// Connects once, then polls every 500 ms. After a failed poll it tries to reconnect 3
-        /// times. If all fail, it reports Disconnect, closes the port and exits the thread while
-        /// Running is still true.
+        /// times. If all fail, it reports Disconnect, clears Running, closes the port and exits
+        /// the thread.
         /// </summary>
         public void MainLoop()
         {
@@ -333,6 +333,7 @@ namespace io.api.innovative
 #pragma warning disable CS4014
                                 MessageCallBack(Messages.Disconnect, false);
 #pragma warning restore CS4014
+                                Running = false;
                                 SSPComms.CloseComPort();
                                 return;
                             }

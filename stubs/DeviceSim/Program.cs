@@ -14,6 +14,8 @@ namespace DeviceSim
             {
                 case "board": return new Board(options);
                 case "printer": return new ReceiptPrinter();
+                case "nv200": return new Nv200();
+                case "hopper": return new SmartHopper();
                 default: throw new ArgumentException("unknown stand-in " + name);
             }
         }
