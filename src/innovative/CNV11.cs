@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ITLlib;
 
 namespace io.api.innovative
 {
@@ -8,24 +7,12 @@ namespace io.api.innovative
     /// The validator's SSP session: key exchange, setup, inhibits, enable and polling. Each method
     /// reports through the caller's callbacks; log may be null.
     /// </summary>
-    public class CNV11
+    public class CNV11 : SspSession
     {
-        protected SSPComms eSSP = new SSPComms();
-        protected SSP_COMMAND cmd = new SSP_COMMAND();
-        private readonly SSP_KEYS keys = new SSP_KEYS();
         private readonly List<int> channelValues = new List<int>();
-
-        public SSPComms SSPComms => eSSP;
-        public SSP_COMMAND CommandStructure => cmd;
 
         /// <summary>A copy of the last poll reply.</summary>
         public byte[] m_CurrentPollResponse = new byte[255];
-
-        private void Command(params byte[] data)
-        {
-            Array.Copy(data, cmd.CommandData, data.Length);
-            cmd.CommandDataLength = (byte)data.Length;
-        }
 
         public bool SendCommand(nv200 log)
         {
@@ -60,33 +47,12 @@ namespace io.api.innovative
             return SendCommand(log) && CheckGenericResponses(log);
         }
 
-        private static byte[] With(byte command, ulong value)
-        {
-            byte[] data = new byte[9];
-            data[0] = command;
-            Array.Copy(BitConverter.GetBytes(value), 0, data, 1, 8);
-            return data;
-        }
-
         /// <summary>
-        /// Opens the port, syncs and runs the key exchange in clear; the agreed key then goes into
-        /// cmd.Key for the encrypted commands that follow.
+        /// Opens the port, then syncs and runs the key exchange in clear.
         /// </summary>
         public bool NegotiateKeys(nv200 log)
         {
-            cmd.EncryptionStatus = false;
-            if (!eSSP.OpenSSPComPort(cmd) || !Send(log, CCommands.SSP_CMD_SYNC))
-                return false;
-            eSSP.InitiateSSPHostKeys(keys, cmd);
-            if (!Send(log, With(CCommands.SSP_CMD_SET_GENERATOR, keys.Generator))
-                || !Send(log, With(CCommands.SSP_CMD_SET_MODULUS, keys.Modulus))
-                || !Send(log, With(CCommands.SSP_CMD_REQUEST_KEY_EXCHANGE, keys.HostInter)))
-                return false;
-            keys.SlaveInterKey = BitConverter.ToUInt64(cmd.ResponseData, 1);
-            eSSP.CreateSSPHostEncryptionKey(keys);
-            cmd.Key.FixedKey = 0x0123456701234567;
-            cmd.Key.VariableKey = keys.KeyHost;
-            return true;
+            return eSSP.OpenSSPComPort(cmd) && ExchangeKeys(data => Send(log, data));
         }
 
         /// <summary>The reply stays in cmd, so callers can test for 0xF8.</summary>
@@ -161,7 +127,7 @@ namespace io.api.innovative
             if (!SendCommand(log))
                 return false;
             Array.Copy(cmd.ResponseData, m_CurrentPollResponse, cmd.ResponseDataLength);
-            byte[] r = (byte[])m_CurrentPollResponse.Clone();
+            byte[] r = m_CurrentPollResponse;
             int length = cmd.ResponseDataLength;
             if (r[0] == CCommands.SSP_RESPONSE_KEY_NOT_SET)
                 return false;

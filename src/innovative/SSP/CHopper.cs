@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using ITLlib;
 
 namespace io.api.innovative.SSP
 {
@@ -10,24 +9,12 @@ namespace io.api.innovative.SSP
     /// The SMART Hopper's SSP session: key exchange, setup, coin levels, payouts and polling. Each
     /// method reports through the caller's callbacks; log may be null.
     /// </summary>
-    public class CHopper
+    public class CHopper : SspSession
     {
-        protected SSPComms eSSP = new SSPComms();
-        protected SSP_COMMAND cmd = new SSP_COMMAND();
-        private readonly SSP_KEYS keys = new SSP_KEYS();
-
-        public SSPComms SSPComms => eSSP;
-        public SSP_COMMAND CommandStructure => cmd;
         public char UnitType { get; private set; }
         public int NumberOfChannels => m_UnitDataList.Count;
         public List<HooperChannelData> m_UnitDataList = new List<HooperChannelData>();
         public List<HooperChannelData> UnitDataList => m_UnitDataList;
-
-        private void Command(params byte[] data)
-        {
-            Array.Copy(data, cmd.CommandData, data.Length);
-            cmd.CommandDataLength = (byte)data.Length;
-        }
 
         public bool OpenComPort(smartHopper log)
         {
@@ -64,27 +51,10 @@ namespace io.api.innovative.SSP
             return Send(log, CHooperCommands.SSP_CMD_SYNC);
         }
 
-        private static byte[] With(byte command, ulong value)
-        {
-            return new[] { command }.Concat(BitConverter.GetBytes(value)).ToArray();
-        }
-
         /// <summary>Syncs and runs the key exchange in clear on the open port.</summary>
         public bool NegotiateKeys(smartHopper log)
         {
-            cmd.EncryptionStatus = false;
-            if (!SendSync(log))
-                return false;
-            eSSP.InitiateSSPHostKeys(keys, cmd);
-            if (!Send(log, With(CHooperCommands.SSP_CMD_SET_GENERATOR, keys.Generator))
-                || !Send(log, With(CHooperCommands.SSP_CMD_SET_MODULUS, keys.Modulus))
-                || !Send(log, With(CHooperCommands.SSP_CMD_REQUEST_KEY_EXCHANGE, keys.HostInter)))
-                return false;
-            keys.SlaveInterKey = BitConverter.ToUInt64(cmd.ResponseData, 1);
-            eSSP.CreateSSPHostEncryptionKey(keys);
-            cmd.Key.FixedKey = 0x0123456701234567;
-            cmd.Key.VariableKey = keys.KeyHost;
-            return true;
+            return ExchangeKeys(data => Send(log, data));
         }
 
         /// <summary>False when the command could not be sent; the reply stays in cmd.</summary>
