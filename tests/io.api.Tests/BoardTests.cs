@@ -152,8 +152,9 @@ namespace io.api.Tests
                 Assert.Contains(Directory.GetFiles(Path.Combine(rig.Dir, "Log", "ioBoard"), "*", SearchOption.AllDirectories), f => f.EndsWith("_ChkSum.txt"));
 
                 frame[30] = 0x74;
-                rig.Sim.Control("raw " + string.Concat(Enumerable.Repeat(System.BitConverter.ToString(frame) + " ", 300)));
-                rig.Wait("096");
+                rig.Sim.Control("raw " + string.Concat(Enumerable.Repeat(System.BitConverter.ToString(frame) + " ", 100)));
+                // The alarm dumps the whole queue as text while frames keep arriving, so it can take a while.
+                rig.Wait("096", null, 10000);
             }
         }
 

@@ -68,6 +68,8 @@ namespace io.api.Tests
             validator = new nv200(path);
             validator.callBackEvent = events.Add;
             validator.run();
+            // The second 301 comes once MainLoop has read the serial number and let go of the port.
+            events.Wait("301");
             events.Wait("301");
             return validator;
         }
