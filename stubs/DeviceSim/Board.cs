@@ -76,8 +76,9 @@ namespace DeviceSim
         }
 
         /// <summary>
-        /// Frames and writes a reply: fill sets the payload, then the stamp, checksum and tail are
-        /// added. A 64-byte frame keeps 0xFA out of bytes 31..62 by stepping the counter.
+        /// Frames and writes a reply: fill sets the payload, then the stamp (where it leaves an 0x80
+        /// frame's AES block whole), checksum and tail are added. A 64-byte frame keeps 0xFA out of
+        /// bytes 31..62 by stepping the counter.
         /// </summary>
         private byte[] Send(byte cmd, Action<byte[]> fill, int len = 0, byte[] stamp = null)
         {
@@ -88,7 +89,8 @@ namespace DeviceSim
             fill?.Invoke(d);
             do
             {
-                Array.Copy(stamp ?? BitConverter.GetBytes(Stamp()), 0, d, len - 6, 4);
+                if (cmd != 0x80 || len - 6 >= 20)
+                    Array.Copy(stamp ?? BitConverter.GetBytes(Stamp()), 0, d, len - 6, 4);
                 d[len - 2] = 0;
                 for (int i = 0; i < len - 2; i++)
                     d[len - 2] ^= d[i];

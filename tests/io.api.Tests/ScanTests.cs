@@ -20,6 +20,12 @@ namespace io.api.Tests
                 var ini = new clsIni(Path.Combine(rig.Dir, "Config.ini"));
                 Assert.Equal("/dev/ttyUSB81", ini.ReadString("IO_BOARD", "COM", ""));
                 Assert.Equal(length, ini.ReadInteger("IO_BOARD", "DATA_LENGTH", 0));
+                rig.IO.hello();
+                var e = rig.Wait("000");
+                Assert.Equal("TOKEN_ATM", e.D("product"));
+                Assert.Equal("1.02", e.D("version"));
+                rig.IO.enable();
+                rig.Wait("001");
                 rig.IO.close();
 
                 var again = new ioBoard();
