@@ -25,7 +25,7 @@ namespace io.api
 				buffer[IO.IndexDataTail - 1] = 0x00;
 				buffer[IO.IndexDataTail - 1] = ioBoard.GetCheckSum(buffer);
 				buffer[IO.IndexDataTail] = 0xFA;
-				IO.Port.Write(buffer, 0, buffer.Length);
+				lock (IO.Port) IO.Port.Write(buffer, 0, buffer.Length);
 				string dataOutput = BitConverter.ToString(buffer);
 				Log.Write(dataOutput);
 				return dataOutput;

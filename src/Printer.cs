@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Dynamic;
 using System.IO.Ports;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace io.api
@@ -78,8 +79,8 @@ namespace io.api
 
         /// <summary>
         /// Returns the first port whose printer answers the paper-status query, or an empty string
-        /// if none does. Open errors are swallowed and the next port is tried. Printer objects
-        /// built for ports that fail are not closed here.
+        /// if none does. Open errors are swallowed and the next port is tried. Each port is closed
+        /// again after its query.
         /// </summary>
         public static string ComPortScan()
         {
@@ -90,6 +91,7 @@ namespace io.api
                 {
                     Printer printer = new Printer(p);
                     Printer.PaperStatus st = printer.CheckPaper();
+                    printer.Close();
                     if (st != Printer.PaperStatus.NotDetected)
                         return p;
                 }
@@ -127,8 +129,8 @@ namespace io.api
 
         /// <summary>
         /// Resends the query every msecRetry ms until any byte arrives, then reads whatever is
-        /// buffered. The caller waits at most mescTimeout ms. The worker task is not cancelled, so
-        /// on a silent port it keeps resending in the background after this returns.
+        /// buffered. After mescTimeout ms the worker task is told to stop, and it has ended before
+        /// this returns.
         /// </summary>
         private byte[] Query(string query, int msecRetry = 50, int mescTimeout = 200)
         {
@@ -136,14 +138,16 @@ namespace io.api
                 Port.DiscardInBuffer();
             Send(query);
             List<byte> data = new List<byte>();
+            var cancel = new CancellationTokenSource();
             var task = new Task(() => 
             {
-                while (Port.BytesToRead == 0)
+                while (Port.BytesToRead == 0 && !cancel.IsCancellationRequested)
                 {
                     Task.Delay(msecRetry).Wait();
-                    Send(query);
+                    if (Port.BytesToRead == 0)
+                        Send(query);
                 }
-                while (Port.BytesToRead > 0)
+                while (Port.BytesToRead > 0 && !cancel.IsCancellationRequested)
                 {
                     int v = Port.ReadByte();
                     if (0 <= v && v < 256) data.Add((byte)v);
@@ -151,7 +155,11 @@ namespace io.api
                 };
             });
             task.Start();
-            task.Wait(mescTimeout);
+            if (!task.Wait(mescTimeout))
+            {
+                cancel.Cancel();
+                task.Wait();
+            }
             // Drops bytes that arrive after the timeout so they are not read as the reply to the
             // next query.
             Port.DiscardInBuffer();
@@ -211,12 +219,15 @@ namespace io.api
                 // overlap them.
                 if (!(pl > textLeft.Length))
                     pl = textLeft.Length + 1;
+                // Ends the centre column at least one space before the right column.
+                if (pl + len >= width - textRight.Length)
+                    pl = width - textRight.Length - len - 1;
                 text = text.Remove(pl, len);
                 text = text.Insert(pl, textCenter);
                 len = textRight.Length;
                 pl = width - len;
-                // This compares against the centre text's length, not its end position, so it does
-                // not stop the right column from overwriting the centre column.
+                // The centre column already ends before this position, so the right column keeps
+                // its place.
                 if (!(pl > textCenter.Length))
                     pl = textCenter.Length + 1;
                 text = text.Remove(pl, len);
@@ -238,14 +249,14 @@ namespace io.api
                 for (int i = 0; i < width; i++)
                     text += " ";
                 len = textRight.Length;
-                pl = width - len;
-                text = text.Remove(pl, len);
+                pl = Math.Max(width - len, 0);
+                text = text.Remove(pl, Math.Min(len, width));
                 text = text.Insert(pl, textRight);
                 WriteLine(text, setting);
             }
             else if ((textCenter.Length + textRight.Length + 1) <= width)
             {
-                text = text.Remove(0, textLeft.Length);
+                text = text.Remove(0, Math.Min(textLeft.Length, width));
                 text = text.Insert(0, textLeft);
                 WriteLine(text, setting);
                 text = "";
@@ -254,7 +265,7 @@ namespace io.api
                 int len;
                 int pl;
                 len = textCenter.Length;
-                pl = (width - len) / 2;
+                pl = Math.Min((width - len) / 2, width - textRight.Length - len - 1);
                 text = text.Remove(pl, len);
                 text = text.Insert(pl, textCenter);
                 len = textRight.Length;
@@ -267,7 +278,7 @@ namespace io.api
             }
             else
             {
-                text = text.Remove(0, textLeft.Length);
+                text = text.Remove(0, Math.Min(textLeft.Length, width));
                 text = text.Insert(0, textLeft);
                 WriteLine(text, setting);
                 text = "";
@@ -276,16 +287,16 @@ namespace io.api
                 int len;
                 int pl;
                 len = textCenter.Length;
-                pl = (width - len) / 2;
-                text = text.Remove(pl, len);
+                pl = Math.Max((width - len) / 2, 0);
+                text = text.Remove(pl, Math.Min(len, width));
                 text = text.Insert(pl, textCenter);
                 WriteLine(text, setting);
                 text = "";
                 for (int i = 0; i < width; i++)
                     text += " ";
                 len = textRight.Length;
-                pl = width - len;
-                text = text.Remove(pl, len);
+                pl = Math.Max(width - len, 0);
+                text = text.Remove(pl, Math.Min(len, width));
                 text = text.Insert(pl, textRight);
                 WriteLine(text, setting);
             }

@@ -37,7 +37,7 @@ namespace io.api
 				buffer[IO.IndexDataTail - 1] = ioBoard.GetCheckSum(buffer);
 				buffer[IO.IndexDataTail] = dataInput[IO.IndexDataTail];
 
-				IO.Port.Write(buffer, 0, buffer.Length);
+				lock (IO.Port) IO.Port.Write(buffer, 0, buffer.Length);
 				string dataOutput = BitConverter.ToString(buffer);
 				Log.Write(dataOutput);
 				return dataOutput;
@@ -84,6 +84,7 @@ namespace io.api
 			catch (Exception ex)
 			{
 				CatchException(ex, MethodBase.GetCurrentMethod(), dataInput);
+				reply.success = false;
 				return reply;
 			}
 		}

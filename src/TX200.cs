@@ -79,7 +79,7 @@ namespace io.api
                 packeges[IO.IndexDataTail] = 0xFA;
 
                 //write
-                IO.Port.Write(packeges, 0, packeges.Length);
+                lock (IO.Port) IO.Port.Write(packeges, 0, packeges.Length);
 
                 // Returns the dash-separated hex of the bytes sent. On failure the exception
                 // message is returned instead.
@@ -138,7 +138,7 @@ namespace io.api
                 packeges[IO.IndexDataTail] = 0xFA;
 
                 //write
-                IO.Port.Write(packeges, 0, packeges.Length);
+                lock (IO.Port) IO.Port.Write(packeges, 0, packeges.Length);
 
                 string str = BitConverter.ToString(packeges);
 

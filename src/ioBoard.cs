@@ -355,7 +355,7 @@ namespace io.api
             try
             {
                 // Only this thread fills InputQueue. PopQueue drains it at the same time on
-                // another thread.
+                // another thread, so both take the queue's lock.
                 while (Port.IsOpen)
                 {
                     int offset = 0;
@@ -366,7 +366,8 @@ namespace io.api
                         DataReceiveTime = DateTime.Now;
                         // 讀取串列埠資料
                         var word = (byte)Port.ReadByte();
-                        InputQueue.Enqueue(word);
+                        lock (InputQueue)
+                            InputQueue.Enqueue(word);
                         offset++;
                     }
 
@@ -404,16 +405,20 @@ namespace io.api
                         // The copy is padded with zeros. Because of this, the search for the 0xFA
                         // tail can run past the real data, and IndexOf never starts beyond the
                         // list end.
-                        byte[] _buffer = new byte[InputQueue.Count + DataLength * 20];
-                        // 讀取當前所有資料
-                        InputQueue.CopyTo(_buffer, 0);
+                        byte[] _buffer;
+                        lock (InputQueue)
+                        {
+                            _buffer = new byte[InputQueue.Count + DataLength * 20];
+                            // 讀取當前所有資料
+                            InputQueue.CopyTo(_buffer, 0);
+                        }
 
                         // 切割多筆資料
                         List<byte> list = new List<byte>(_buffer);
                         int i_index = list.IndexOf(0xF5);
-                        // The tail search starts at the earliest position a full frame could end,
-                        // not after the head.
-                        int i_bottom = list.IndexOf(0xFA, IndexDataTail);
+                        // The tail search starts at the earliest position a full frame from the
+                        // head could end.
+                        int i_bottom = list.IndexOf(0xFA, i_index + IndexDataTail);
                         // 雜訊資料的位置
                         List<int> noiseIndex = new List<int>();
 
@@ -422,12 +427,13 @@ namespace io.api
                         {
                             // 清除無包頭資料
                             List<byte> _list = new List<byte>();
-                            // With no 0xF5 head, everything queued is thrown away as noise.
-                            for (int i = 0; i < list.Count; i++)
-                            {
-                                if (InputQueue.Count > 0)
-                                    _list.Add(InputQueue.Dequeue());
-                            }
+                            // With no 0xF5 head, every byte copied above is thrown away as noise.
+                            lock (InputQueue)
+                                for (int i = 0; i < list.Count - DataLength * 20; i++)
+                                {
+                                    if (InputQueue.Count > 0)
+                                        _list.Add(InputQueue.Dequeue());
+                                }
                             Debug.WriteLine("無頭資料->" + BitConverter.ToString(_list.ToArray()), "雜訊");
                             Log.Write(BitConverter.ToString(_list.ToArray()), "NoLead");
                         }
@@ -468,17 +474,18 @@ namespace io.api
 
                             List<byte> data = new List<byte>();
                             // Removes every byte up to the tail, including any junk before the
-                            // head. Only the unmarked bytes make up the frame.
-                            for (int i = 0; i <= i_bottom; i++)
-                            {
-                                byte temp = InputQueue.Dequeue();
-                                if (noiseIndex.Contains(i))
+                            // head. Only the unmarked bytes from the head on make up the frame.
+                            lock (InputQueue)
+                                for (int i = 0; i <= i_bottom; i++)
                                 {
-                                    continue;
+                                    byte temp = InputQueue.Dequeue();
+                                    if (i < i_index || noiseIndex.Contains(i))
+                                    {
+                                        continue;
+                                    }
+                                    else
+                                        data.Add(temp);
                                 }
-                                else
-                                    data.Add(temp);
-                            }
                             if (data.Count > 0)
                             {
                                 var arg = new DataThreadArgument() {Data = data,ReciveTime=DataReceiveTime };
@@ -504,8 +511,9 @@ namespace io.api
             try
             {
                 var _str = "";
-                foreach (var _byte in InputQueue)
-                    _str += _byte.ToString("X2") + " ";
+                lock (InputQueue)
+                    foreach (var _byte in InputQueue)
+                        _str += _byte.ToString("X2") + " ";
                 _str = _str.Trim();
                 var reply = new JsonReply();
                 reply.success = true;
@@ -542,23 +550,27 @@ namespace io.api
                 // index, and bytes 4 to 19 are decrypted in place.
                 if (data[1] == 0x80)
                 {
-                    if(data[2]>0)
+                    // Parse threads share AES, so the IV index is set and used under its lock.
+                    lock (AES)
                     {
-                        AES.IndexIV=data[2];
+                        if(data[2]>0)
+                        {
+                            AES.IndexIV=data[2];
+                        }
+                        try
+                        {
+                            byte[] cipherData = new byte[16];
+                            data.CopyTo(4,cipherData,0,cipherData.Length);
+                            var plainData= AES.Decrypt(cipherData);
+                            data.RemoveRange(4,cipherData.Length);
+                            data.InsertRange(4,plainData);
+                        }
+                        catch(Exception e)
+                        {
+                            CatchException(e,MethodBase.GetCurrentMethod(),arg);
+                            return;
+                        }
                     }
-                    try
-                    {
-                        byte[] cipherData = new byte[16];
-                        data.CopyTo(4,cipherData,0,cipherData.Length);
-                        var plainData= AES.Decrypt(cipherData);
-                        data.RemoveRange(4,cipherData.Length);
-                        data.InsertRange(4,plainData);
-                    }
-                    catch(Exception e)
-                    {
-                        CatchException(e,MethodBase.GetCurrentMethod(),arg);
-                    }
-                    
                 }
                 var logData = BitConverter.ToString(data.ToArray());
 

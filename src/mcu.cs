@@ -85,7 +85,8 @@ namespace io.api
             try
             {
                 DataSendTime = DateTime.Now;
-                Port.Write(buffer, 0, buffer.Length);
+                // The keep-alive timer and the parse threads write to the same port.
+                lock (Port) Port.Write(buffer, 0, buffer.Length);
                 string s = BitConverter.ToString(buffer);
                 Log.Write(s);
 
@@ -458,7 +459,7 @@ namespace io.api
                 d[2] = 0x01;
                 d[IndexDataTail - 1] = ioBoard.GetCheckSum(d);
                 d[IndexDataTail] = 0xFA;
-                Port.Write(d, 0, d.Length);
+                lock (Port) Port.Write(d, 0, d.Length);
             }
             catch (Exception ex)
             {
@@ -468,7 +469,7 @@ namespace io.api
 
         /// <summary>
         /// A reply's command byte is the request's command plus 0x80. Any exception is logged and
-        /// the reply built up to that point is returned, with success still true.
+        /// the reply built up to that point is returned, with success false.
         /// </summary>
         public override JsonReply Parse(byte[] dataInput)
         {
@@ -649,6 +650,7 @@ namespace io.api
             catch (Exception ex)
             {
                 CatchException(ex, MethodInfo.GetCurrentMethod());
+                jsonReply.success = false;
                 return jsonReply;
             }
         }

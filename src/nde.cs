@@ -100,7 +100,7 @@ namespace io.api
                 d[IO.IndexDataTail - 1] = ioBoard.GetCheckSum(d);
                 d[IO.IndexDataTail] = 0xFA;
 
-                IO.Port.Write(d, 0, d.Length);
+                lock (IO.Port) IO.Port.Write(d, 0, d.Length);
                 string s = BitConverter.ToString(d);
                 Log.Write(s);
 

@@ -155,8 +155,14 @@ namespace io.api.innovative
             OutputWriteLog(MethodBase.GetCurrentMethod());
             try
             {
+                // The old loop ends before the new one starts, so only one thread polls. A call
+                // from the loop's own callbacks cannot wait for that loop.
                 if (Running)
+                {
                     stop();
+                    if (runThread != Thread.CurrentThread)
+                        runThread.Join();
+                }
                 runThread = new Thread(() => MainLoop());
                 runThread.Start();
             }
@@ -172,7 +178,7 @@ namespace io.api.innovative
             {
                 // Running is cleared only after the disable command, and MainLoop only stops when
                 // it next checks Running. A poll can still run after stop returns.
-                DisableValidator(this);
+                lock (ComPortBusy) { DisableValidator(this); }
                 Running = false;
                 MessageCallBack(Messages.Stop, true);
             }
@@ -218,15 +224,18 @@ namespace io.api.innovative
                     lsb = BitConverter.GetBytes(u16)[0];
                     msb = BitConverter.GetBytes(u16)[1];
                 }
-                cmd.CommandData[0] = 0x02;
-                cmd.CommandData[1] = lsb;
-                cmd.CommandData[2] = msb;
-                cmd.CommandDataLength = 3;
-                lock (ComPortBusy) { if (!SendCommand(this)) return this; }
-
-                if (CheckGenericResponses(this))
+                lock (ComPortBusy)
                 {
-                    MessageCallBack(Messages.SetChannels, true);
+                    cmd.CommandData[0] = 0x02;
+                    cmd.CommandData[1] = lsb;
+                    cmd.CommandData[2] = msb;
+                    cmd.CommandDataLength = 3;
+                    if (!SendCommand(this)) return this;
+
+                    if (CheckGenericResponses(this))
+                    {
+                        MessageCallBack(Messages.SetChannels, true);
+                    }
                 }
             }
             catch (Exception ex)

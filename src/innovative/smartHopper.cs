@@ -345,6 +345,7 @@ namespace io.api.innovative
                 catch (Exception e)
                 {
                     CatchException(e, MethodBase.GetCurrentMethod(), amount, currency);
+                    SSPComms.CloseComPort();
                     return false;
                 }
 
@@ -400,6 +401,8 @@ namespace io.api.innovative
                 {
                     if (!DoPoll(this))
                     {
+                        // The report clears Running; a successful reconnect puts it back.
+                        bool busy = Running;
                         MessageCallBack(Messages.PollFailed);
                         // A failed poll gets three full reconnect attempts. The loop stops only
                         // when all of them fail.
@@ -408,6 +411,7 @@ namespace io.api.innovative
                             Running = false;
                             MessageCallBack(Messages.Disconnect);
                         }
+                        else Running = busy;
                     }
                     LevelCallBack(GetChannelLevelInfo());
                 }
@@ -470,6 +474,7 @@ namespace io.api.innovative
                         string result = SerialNumber.ToString().PadLeft(7, '0');
                         this.SerialNumber = result;
                     }
+                    SSPComms.CloseComPort();
                 }
                 catch (Exception e)
                 {

@@ -118,6 +118,12 @@ namespace DeviceSim
             return new byte[] { 0xF0 }.Concat(data).ToArray();
         }
 
+        /// <summary>Loses the eSSP key, as after a link fault: the next encrypted command gets 0xFA.</summary>
+        protected void Forget()
+        {
+            key = null;
+        }
+
         protected void Event(params byte[] data)
         {
             lock (events)
@@ -205,7 +211,10 @@ namespace DeviceSim
 
         public override void Control(string line)
         {
-            Print("unknown control " + line);
+            if (line.Trim() == "forget")
+                Forget();
+            else
+                Print("unknown control " + line);
         }
 
         private int Coin(byte[] r, int index)

@@ -155,6 +155,34 @@ namespace io.api.Tests
                 rig.Sim.Control("raw " + string.Concat(Enumerable.Repeat(System.BitConverter.ToString(frame) + " ", 100)));
                 // The alarm dumps the whole queue as text while frames keep arriving, so it can take a while.
                 rig.Wait("096", null, 10000);
+                // Not a byte of the back-log is lost while the reader and the splitter share the queue.
+                System.Func<int> frames = () => { lock (rig.Events) return rig.Events.Count(e => (string)e["action"] == "004"); };
+                for (int i = 0; i < 100 && frames() < 100; i++)
+                    Thread.Sleep(100);
+                Assert.Equal(100, frames());
+            }
+        }
+
+        [Fact]
+        public void NoiseBeforeAHeadIsDropped()
+        {
+            using (var rig = new Rig())
+            {
+                var frame = new byte[32];
+                frame[0] = 0xF5; frame[1] = 0x81; frame[30] = 0x74; frame[31] = 0xFA;
+                string hex = System.BitConverter.ToString(frame);
+                rig.Sim.Control("raw 00 11 22 " + hex);
+                rig.Wait("004");
+
+                // A tail byte in the noise past index 31, before the head.
+                var noise = new byte[40];
+                noise[35] = 0xFA;
+                rig.Mark();
+                rig.Sim.Control("raw " + System.BitConverter.ToString(noise) + "-" + hex);
+                rig.Wait("004");
+                rig.Mark();
+                rig.Sim.Control("raw " + hex);
+                rig.Wait("004");
             }
         }
 

@@ -33,6 +33,8 @@ namespace io.api.Tests
                 rig.Mark();
                 rig.IO.checkTokenIn();
                 rig.Wait("004");
+
+                Assert.False(rig.Devices[0].Parse(new byte[] { 0xF5, 0x90, 0x00, 0xFA }).success);
             }
         }
     }

@@ -115,6 +115,15 @@ namespace io.api.Tests
         public void StopEndsPolling()
         {
             Run();
+            // A second run ends the first loop before its own starts: one poll every 500 ms.
+            validator.run();
+            events.Wait("301");
+            events.Wait("301");
+            Func<int> pollCount = () => { lock (sim.Lines) return sim.Lines.Count(l => l.StartsWith("cmd 07")); };
+            int before = pollCount();
+            Thread.Sleep(2000);
+            Assert.InRange(pollCount() - before, 2, 5);
+
             validator.stop();
             events.Wait("302");
             Thread.Sleep(700);
@@ -210,6 +219,23 @@ namespace io.api.Tests
             Assert.Equal(new[] { 2, 1, 0, 0 }, sim.Levels);
             Assert.False(hopper.payout("0.50"));
             Assert.Equal(new[] { 2, 1, 0, 0 }, sim.Levels);
+        }
+
+        [Fact]
+        public void FailedPollDuringPayoutReconnectsAndFollowsIt()
+        {
+            hopper.setLevel("1", 5);
+            hopper.callBackEvent = json =>
+            {
+                events.Add(json);
+                if (json.Contains("\"action\":\"205\""))
+                    sim.Control("forget");
+            };
+            events.Mark();
+            Assert.True(hopper.payout(2, 0, 0));
+            events.Wait("205");
+            events.Wait("297");
+            Assert.Equal("2", (string)events.Wait("206")["data"]["value"]);
         }
 
         [Fact]
