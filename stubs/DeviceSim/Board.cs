@@ -473,7 +473,9 @@ namespace DeviceSim
             int n = f[3];
             byte x = 0;
             for (int i = 2; i < 7 + n; i++) x ^= f[i];
-            if (x != f[7 + n])
+            // Dispenses take two payload bytes, one for a single cassette, the rest none.
+            int size = f[6] == 0x32 || f[6] == 0x33 ? 2 : f[6] == 0x38 || f[6] == 0x39 ? 1 : 0;
+            if (x != f[7 + n] || n != size)
             {
                 NdrSend(0x02);
                 return;
