@@ -116,7 +116,7 @@ namespace io.api
             //回傳結構
             JsonReply json = new JsonReply
             {
-                action = "099"
+                action = ioAction.ParseFailed
             };
 
             // The base reply carries action 099 and no data.

@@ -222,7 +222,7 @@ namespace io.api
 		{
 			JsonReply reply = new JsonReply();
 			reply.success = true;
-			reply.action = "149";
+			reply.action = ioAction.TokenOut.UnknownAction;
 			try
 			{
 				if (IO.Version >= IO.ATM2_0) //newer ctrl board
@@ -250,7 +250,7 @@ namespace io.api
 							tokenAccumulationArray[3] = dataInput[15];
 							TokenAccumulation = BitConverter.ToUInt32(tokenAccumulationArray, 0);
 
-							reply.action = "140";
+							reply.action = ioAction.TokenOut.Output;
 							reply.data.Add("value", tokenCount.ToString());
 							reply.data.Add("completed", empty.ToString());
 							reply.data.Add("token_accumulation", TokenAccumulation.ToString());
@@ -261,9 +261,9 @@ namespace io.api
 						case (int)Cmd.CheckOut:
 						// CheckOut+1 is a variant with the same layout, reported as action 097.
 						case (int)Cmd.CheckOut + 1:
-							reply.action = "141";
+							reply.action = ioAction.TokenOut.CheckResult;
 							if (dataInput[2] == (int)Cmd.CheckOut + 1)
-								reply.action = "097";
+								reply.action = ioAction.MCU.PowerOff;
 							byte[] tokenOutArray = new byte[4];
 							tokenOutArray[0] = dataInput[3];
 							tokenOutArray[1] = dataInput[4];
@@ -294,14 +294,14 @@ namespace io.api
 							reply.data.Add("token_out_remain", outValue.ToString());
 							break;
 						case (int)Cmd.Reverse:
-							reply.action = "142";
+							reply.action = ioAction.TokenOut.Reverse;
 							break;
 						case (int)Cmd.CheckLeak:
 							UInt32 value = BitConverter.ToUInt32(dataInput, 3);
 							// Keeps three count bytes. This reads bytes 3 to 6, so the input must
 							// have at least 7 bytes.
 							value &= 0x00FFFFFF;
-							reply.action = "148";
+							reply.action = ioAction.TokenOut.Error;
 							reply.data.Add("leak_count", value.ToString());
 							break;
 						default:
@@ -320,7 +320,7 @@ namespace io.api
 					uint value = BitConverter.ToUInt32(valueArray, 0);
 					bool completed = dataInput[5] == 0x00;
 
-					reply.action = "140";
+					reply.action = ioAction.TokenOut.Output;
 					reply.data.Add("value", value.ToString());
 					reply.data.Add("completed", completed.ToString());
 				}

@@ -18,7 +18,7 @@ namespace io.api
         public JsonReply()
         {
             this.success = false;
-            this.action = "099";
+            this.action = ioAction.ParseFailed;
             this.data = new Dictionary<string, string>();
         }
 
@@ -34,13 +34,13 @@ namespace io.api
                     // The board parses every frame first. A device is tried only when byte 1
                     // equals its ID plus 0x80.
                     reply = parent.Parse(dataInput);
-                    if (reply.action != "099") break;
+                    if (reply.action != ioAction.ParseFailed) break;
                 }
 
                 if (dataInput[1] == (byte)parent.ID + 0x80)
                 {
                     reply = parent.Parse(dataInput);
-                    if (reply.action != "099") break;
+                    if (reply.action != ioAction.ParseFailed) break;
                 }
             }
 

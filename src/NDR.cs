@@ -331,7 +331,7 @@ namespace io.api
 		{
 			JsonReply reply = new JsonReply();
 			reply.success = true;
-			reply.action = "169";
+			reply.action = ioAction.NoteOut.UnknownAction;
 			try
 			{
 				// Byte 3 of the frame is the inner payload length. Adding six covers the header,
@@ -350,7 +350,7 @@ namespace io.api
 				Array.Copy(nData, chkData, chkData.Length);
 				if (nData[dataLen - 1] != ioBoard.GetCheckSum(chkData))
 				{
-					reply.action = "168";
+					reply.action = ioAction.NoteOut.NdrFormatError;
 					reply.data.Add("message", "Incorrect ICT Check Sum");
 					Log.Write(BitConverter.ToString(dataInput), ToString());
 				}
@@ -359,31 +359,31 @@ namespace io.api
 					switch ((Cmd)nData[4])
 					{
 						case Cmd.ACK:
-							reply.action = "161";
+							reply.action = ioAction.NoteOut.NdrAck;
 							break;
 						case Cmd.NAK:
-							reply.action = "162";
+							reply.action = ioAction.NoteOut.NdrNak;
 							break;
 						case Cmd.Reply:
 							{
-								reply.action = "160";
+								reply.action = ioAction.NoteOut.NdrUndefined;
 								// In a Reply, the byte at inner index 1 is the payload length, and
 								// it selects which layout to decode.
 								switch (nData[1])
 								{
 									case 1:
-										reply.action = "165";
+										reply.action = ioAction.NoteOut.NdrBoxUseNumber;
 										reply.data.Add("value", nData[5].ToString());
 										break;
 									case 2:
-										reply.action = "163";
+										reply.action = ioAction.NoteOut.NdrCheckCashBox;
 										BoxStatus up = (BoxStatus) nData[5];
 										BoxStatus dn = (BoxStatus) nData[6];
 										reply.data.Add("up", up.ToString());
 										reply.data.Add("down", dn.ToString());
 										break;
 									case 6:
-										reply.action = "166";
+										reply.action = ioAction.NoteOut.NdrDispenseNumber;
 										reply.data.Add("up_total", nData[5].ToString());
 										reply.data.Add("up_output", nData[6].ToString());
 										reply.data.Add("down_total", nData[7].ToString());
@@ -392,7 +392,7 @@ namespace io.api
 										reply.data.Add("down_reject", nData[10].ToString());
 										break;
 									case 7:
-										reply.action = "167";
+										reply.action = ioAction.NoteOut.NdrDispenseStatus;
 										reply.data.Add("id", nData[5].ToString());
 										DispenseStatus ds = (DispenseStatus)nData[6];
 										reply.data.Add("new", ds.ToString());
@@ -413,7 +413,7 @@ namespace io.api
 										SerialNumber = Encoding.ASCII.GetString(nData, 5, 12);
 										break;
 									case 13:
-										reply.action = "164";
+										reply.action = ioAction.NoteOut.NdrPollStatus;
 										reply.data.Add("id", nData[5].ToString());
 										Status goal;
 										// Status bytes sit at odd offsets 7 to 17. The newest one
@@ -432,7 +432,7 @@ namespace io.api
 								break;
 							}
 						default:
-							reply.action = "160";
+							reply.action = ioAction.NoteOut.NdrUndefined;
 							break;
 					}
 				}

@@ -68,10 +68,10 @@ namespace io.api
 		{
 			JsonReply reply = new JsonReply();
 			reply.success = true;
-			reply.action = "134";
+			reply.action = ioAction.TokenIn.UnknownAction;
 			try
 			{
-				reply.action = "130";
+				reply.action = ioAction.TokenIn.GetToken;
 				// A frame the board sends again carries the same bytes, time stamp included.
 				bool isRepeat = prevDataInput != null && prevDataInput.SequenceEqual(dataInput);
 				prevDataInput = dataInput;

@@ -166,7 +166,7 @@ namespace io.api
             //通訊有進來，回覆連線中
             json.success = true;
             // 129 is kept when the command is not matched or parsing fails partway.
-            json.action = "129";
+            json.action = ioAction.CardReader.UnknownAction;
 
             // A packet too short for the indexes read below throws. The reply then keeps whatever
             // was set before the failure.
@@ -200,15 +200,15 @@ namespace io.api
                         //區分UID讀入成功 或 唯一讀入成功
                         if (doWhat == Card.M1)
                         {
-                            json.action = "121";
+                            json.action = ioAction.CardReader.ReadM1Card;
                         }
                         else if (doWhat == Card.M1_InvalidKey)
                         {
-                            json.action = "123";
+                            json.action = ioAction.CardReader.ReadM1Card_InvalidKey;
                         }
                         else if (doWhat == Card.WriteSuccess)
                         {
-                            json.action = "125";
+                            json.action = ioAction.CardReader.WriteSuccess;
                         }
 
                         //資料 第3~6 bytes
@@ -239,7 +239,7 @@ namespace io.api
                             //資訊紀錄
                             Enabled = true;
 
-                            json.action = "122";
+                            json.action = ioAction.CardReader.ReadQrCode;
                         }
                         break;
 
@@ -247,7 +247,7 @@ namespace io.api
                     case Card.WriteFailed:
 
                         //錯誤訊息
-                        json.action = "124";
+                        json.action = ioAction.CardReader.WriteFailed;
 
                         // The error byte is a bit mask, so several flags can be set at once.
                         Error error = (Error)dataInput[3];
@@ -275,7 +275,7 @@ namespace io.api
                     case Card.Setting:
 
                         //設定回傳
-                        json.action = "128";
+                        json.action = ioAction.CardReader.Setting;
 
                         //設定值
                         Setting s = (Setting)dataInput[3];

@@ -517,7 +517,7 @@ namespace io.api
                 _str = _str.Trim();
                 var reply = new JsonReply();
                 reply.success = true;
-                reply.action = "096";
+                reply.action = ioAction.MCU.QueueAlarm;
                 reply.data.Add("queue_count", InputQueue.Count.ToString());
                 reply.data.Add("command", _str);
                 var _json = JsonConvert.SerializeObject(reply);

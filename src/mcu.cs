@@ -475,7 +475,7 @@ namespace io.api
         {
             JsonReply jsonReply = new JsonReply();
             jsonReply.success = true;
-            jsonReply.action = "099";
+            jsonReply.action = ioAction.MCU.UnknownAction;
 
             try
             {
@@ -497,7 +497,7 @@ namespace io.api
                             base.Version = (dataInput[5] >> 5).ToString() + ".";
                             base.Version += (dataInput[5] & 0b00011111).ToString("D2");
 
-                            jsonReply.action = "000";
+                            jsonReply.action = ioAction.MCU.Hello;
                             jsonReply.data.Add("product", Product.ToString());
                             jsonReply.data.Add("version", base.Version);
 
@@ -510,18 +510,18 @@ namespace io.api
                         }
                         else if (dataInput[2] == 0x00 && dataInput[3] == 0x00 && dataInput[4] == 0x01 && dataInput[5] == 0x01)
                         {
-                            jsonReply.action = "001";
+                            jsonReply.action = ioAction.MCU.Enable;
                             Enabled = true;
                         }
                         else if (dataInput[2] == 0x00 && dataInput[3] == 0x00 && dataInput[4] == 0x02 && dataInput[5] == 0x02)
                         {
-                            jsonReply.action = "002";
+                            jsonReply.action = ioAction.MCU.Disable;
                             Enabled = false;
                         }
                         else if (dataInput[2] != 0x00 && dataInput[3] == 0x00 && dataInput[4] == 0x03 && dataInput[5] == 0x03)
                         {
                             byte ivInex = dataInput[2];
-                            jsonReply.action = "003";
+                            jsonReply.action = ioAction.MCU.Reset;
                             jsonReply.data.Add("iv_index", ivInex.ToString());
                         }
                         break;
@@ -529,7 +529,7 @@ namespace io.api
                     case Cmd.TurnOnComponent:
                     case Cmd.TurnOffComponent:
                     case Cmd.TriggerComponent:
-                        jsonReply.action = "004";
+                        jsonReply.action = ioAction.MCU.CheckComponent;
 
                         // Reads the component state as a little-endian ushort from bytes 2 and 3,
                         // the same layout SetComponent writes.
@@ -548,7 +548,7 @@ namespace io.api
                         // turn on/off reply, keeps action "004" even when error bits are set.
                         if (errorCode != ErrorCode.NONE && cmd != Cmd.TurnOnComponent && cmd != Cmd.TurnOffComponent && !errorCode.HasFlag(ErrorCode.MANUAL_ALARM))
                         {
-                            jsonReply.action = "098";
+                            jsonReply.action = ioAction.MCU.ErrorReport;
                             foreach (ErrorCode errors in Enum.GetValues(typeof(ErrorCode)))
                             {
                                 string errorName = errors.ToString().ToLower();
@@ -585,10 +585,10 @@ namespace io.api
                         jsonReply.data.Add("day", dataInput[10].ToString());
 
                         if (dataInput[2] == 0)
-                            jsonReply.action = "006";
+                            jsonReply.action = ioAction.MCU.SetTime;
                         else if (dataInput[2] == 1)
                         {
-                            jsonReply.action = "007";
+                            jsonReply.action = ioAction.MCU.GetTime;
                             jsonReply.data.Add("set_minute", dataInput[11].ToString());
                             jsonReply.data.Add("set_hour", dataInput[12].ToString());
                             jsonReply.data.Add("set_date", dataInput[13].ToString());
@@ -633,7 +633,7 @@ namespace io.api
                         }
                         break;
                     case Cmd.Ping:
-                        jsonReply.action = "009";
+                        jsonReply.action = ioAction.MCU.Ping;
                         // Each ping from the board is answered at once. The timer is created on
                         // the first ping only, and it then keeps the link alive.
                         Ping();

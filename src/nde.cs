@@ -324,7 +324,7 @@ namespace io.api
         {
             JsonReply jsonReply = new JsonReply();
             jsonReply.success = true;
-            jsonReply.action = "169";
+            jsonReply.action = ioAction.NoteOut.UnknownAction;
 
             try
             {
@@ -346,32 +346,32 @@ namespace io.api
                 // checks run.
                 if (ictData[0] == (byte)Cmd.Ack)
                 {
-                    jsonReply.action = "152";
+                    jsonReply.action = ioAction.NoteOut.NdeAck;
 
                     jsonReply.data.Add("code", "ACK");
                     jsonReply.data.Add("message", "Acknowledgment");
                 }
                 else if (ictData[0] == (byte)Cmd.Nck)
                 {
-                    jsonReply.action = "153";
+                    jsonReply.action = ioAction.NoteOut.NdeNck;
                     jsonReply.data.Add("code", "NCK");
                     jsonReply.data.Add("message", "Negative-Acknowledgment");
                 }
                 else if (ictData[0] != (byte)Cmd.Lead)
                 {
-                    jsonReply.action = "155";
+                    jsonReply.action = ioAction.NoteOut.NdeFormatError;
                     jsonReply.data.Add("message", "No ICT Lead Code");
                     Log.Write(BitConverter.ToString(dataInput), ToString());
                 }
                 else if (ictData[9] != (byte)Cmd.End)
                 {
-                    jsonReply.action = "155";
+                    jsonReply.action = ioAction.NoteOut.NdeFormatError;
                     jsonReply.data.Add("message", "No ICT End Code");
                     Log.Write(BitConverter.ToString(dataInput), ToString());
                 }
                 else if (ictData[8] != CheckSum(ictBuff))
                 {
-                    jsonReply.action = "155";
+                    jsonReply.action = ioAction.NoteOut.NdeFormatError;
                     jsonReply.data.Add("message", "Incorrect ICT Check Sum");
                     Log.Write(BitConverter.ToString(dataInput), ToString());
                 }
@@ -381,7 +381,7 @@ namespace io.api
                     {
                         case Cmd.CheckStatusReply:// CHECK STATUS Command Reply
 
-                            jsonReply.action = "150";
+                            jsonReply.action = ioAction.NoteOut.CheckNdeStatus;
                             Enabled = true;
 
                             if (ictData[4] == ASCII.GetBytes("w")[0])
@@ -404,14 +404,14 @@ namespace io.api
                             jsonReply.data.Add("message", statusMessage);
                             break;
                         case Cmd.ErrorReply: // ERROR Msg reply
-                            jsonReply.action = "154";
+                            jsonReply.action = ioAction.NoteOut.NdeError;
                             string code = ASCII.GetString(new byte[] { ictData[4] });
                             string msg = GetErrorMsg(code);
                             jsonReply.data.Add("code", code);
                             jsonReply.data.Add("message", msg);
                             break;
                         case Cmd.DispenseNotesReply: // DISPENSE NOTES Command Reply
-                            jsonReply.action = "151";
+                            jsonReply.action = ioAction.NoteOut.NdeNoteOut;
                             // The dispensed count is 3 ASCII digits taken from ICT bytes 5 to 7.
                             byte[] valueX = new byte[3];
                             Array.Copy(ictData, 5, valueX, 0, valueX.Length);
