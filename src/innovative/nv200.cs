@@ -462,42 +462,42 @@ namespace io.api.innovative
             {
                 case Messages.ComScan:
                     json = ParseCNV11(cmd.ResponseData[0]);
-                    json.action = "300";
+                    json.action = ioAction.NV200.ComPortScan;
                     json.data.Add("port_name", CommandStructure.ComPort);
                     json.data.Add("baud_rate", CommandStructure.BaudRate.ToString());
                     break;
                 case Messages.Connect:
                     json = ParseCNV11(cmd.ResponseData[0]);
-                    json.action = "301";
+                    json.action = ioAction.NV200.Run;
                     json.data.Add("connected", true.ToString());
                     break;
                 case Messages.Disconnect:
                     json = ParseCNV11(cmd.ResponseData[0]);
-                    json.action = "396";
+                    json.action = ioAction.NV200.Disconnect;
                     json.data.Add("connected", false.ToString());
                     break;
                 case Messages.Stop:
                     json = ParseCNV11(cmd.ResponseData[0]);
-                    json.action = "302";
+                    json.action = ioAction.NV200.Stop;
                     json.data.Add("connected", false.ToString());
                     break;
                 case Messages.Reset:
                     json = ParseCNV11(cmd.ResponseData[0]);
-                    json.action = "303";
+                    json.action = ioAction.NV200.Reset;
                     json.data.Add("connected", false.ToString());
                     break;
                 case Messages.PollFailed:
                     json = ParseCNV11(m_CurrentPollResponse[0]);
-                    json.action = "397";
+                    json.action = ioAction.NV200.PollFailed;
                     json.data.Add("connected", false.ToString());
                     break;
                 case Messages.SetChannels:
                     json = ParseCNV11(cmd.ResponseData[0]);
-                    json.action = "304";
+                    json.action = ioAction.NV200.SetChannel;
                     break;
                 default:
                     json = new JsonReply();
-                    json.action = "399";
+                    json.action = ioAction.NV200.Others;
                     break;
             }
             json.data.Add("message", message);
@@ -554,7 +554,7 @@ namespace io.api.innovative
             try
             {
                 JsonReply json = ParseCNV11(cmd.ResponseData[0]);
-                json.action = "311";
+                json.action = ioAction.NV200.NoteRejected;
                 json.data.Add("message", text);
                 Log.Write(JsonConvert.SerializeObject(json, Newtonsoft.Json.Formatting.Indented));
                 string jsonStr = JsonConvert.SerializeObject(json);
@@ -591,7 +591,7 @@ namespace io.api.innovative
                 switch (cmdByte)
                 {
                     case 0xF1:
-                        json.action = "303";
+                        json.action = ioAction.NV200.Reset;
                         break;
                     case 0xEF:
                         // The channel value is divided by 100 before reporting. For example, 500
@@ -600,44 +600,44 @@ namespace io.api.innovative
                         bool isComplete = false;
                         if (value > 0)
                             isComplete = true;
-                        json.action = "305";
+                        json.action = ioAction.NV200.NoteRead;
                         json.data.Add("value", value.ToString());
                         json.data.Add("complete", isComplete.ToString());
                         break;
                     case 0xCC:
-                        json.action = "306";
+                        json.action = ioAction.NV200.NoteStacking;
                         break;
                     case 0xEB:
-                        json.action = "307";
+                        json.action = ioAction.NV200.NoteStacked;
                         break;
                     case 0xE7:
-                        json.action = "308";
+                        json.action = ioAction.NV200.NoteStackerFull;
                         break;
                     case 0xEE:
-                        json.action = "309";
+                        json.action = ioAction.NV200.Credit;
                         int valu2 = GetChannelValue(m_CurrentPollResponse[2]) / 100;
                         json.data.Add("value", valu2.ToString());
                         break;
                     case 0xED:
-                        json.action = "310";
+                        json.action = ioAction.NV200.NoteRejecting;
                         break;
                     case 0xE3:
-                        json.action = "312";
+                        json.action = ioAction.NV200.BoxRemoved;
                         break;
                     case 0xE4:
-                        json.action = "313";
+                        json.action = ioAction.NV200.BoxReplaced;
                         break;
                     case 0xE8:
-                        json.action = "314";
+                        json.action = ioAction.NV200.Disabled;
                         break;
                     case 0xEA:
-                        json.action = "315";
+                        json.action = ioAction.NV200.SafeJam;
                         break;
                     case 0xE9:
-                        json.action = "316";
+                        json.action = ioAction.NV200.UnsafeJam;
                         break;
                     default:
-                        json.action = "399";
+                        json.action = ioAction.NV200.Others;
                         break;
                 }
 
