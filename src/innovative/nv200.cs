@@ -133,7 +133,7 @@ namespace io.api.innovative
             bool openStatus = eSSP.OpenSSPComPort(cmd);
             if (!openStatus)
                 return false;
-            cmd.CommandData[0] = 0x11;
+            cmd.CommandData[0] = CCommands.SSP_CMD_SYNC;
             cmd.CommandDataLength = 1;
             bool recv = false;
             do
@@ -226,7 +226,7 @@ namespace io.api.innovative
                 }
                 lock (ComPortBusy)
                 {
-                    cmd.CommandData[0] = 0x02;
+                    cmd.CommandData[0] = CCommands.SSP_CMD_SET_INHIBITS;
                     cmd.CommandData[1] = lsb;
                     cmd.CommandData[2] = msb;
                     cmd.CommandDataLength = 3;
@@ -250,7 +250,7 @@ namespace io.api.innovative
             {
                 lock (ComPortBusy)
                 {
-                    cmd.CommandData[0] = 0x0C;
+                    cmd.CommandData[0] = CCommands.SSP_CMD_GET_SERIAL_NUMBER;
                     cmd.CommandDataLength = 1;
                     bool status = SendCommand(this);
                     MessageCallBack(Messages.CmdSend, status);
@@ -411,7 +411,7 @@ namespace io.api.innovative
             while (true)
             {
                 SetProtocolVersion(hVersion, null);
-                if (CommandStructure.ResponseData[0] == 0xF8)
+                if (CommandStructure.ResponseData[0] == CCommands.SSP_RESPONSE_FAIL)
                     return --hVersion;
                 hVersion += 1;
                 if (hVersion > 20)
@@ -590,10 +590,10 @@ namespace io.api.innovative
                 json.data.Add("cmd_byte", cmdByte.ToString("X2"));
                 switch (cmdByte)
                 {
-                    case 0xF1:
+                    case CCommands.SSP_POLL_RESET:
                         json.action = ioAction.NV200.Reset;
                         break;
-                    case 0xEF:
+                    case CCommands.SSP_POLL_NOTE_READ:
                         // The channel value is divided by 100 before reporting. For example, 500
                         // becomes 5. A result of 0 or less is reported as not complete.
                         int value = GetChannelValue(m_CurrentPollResponse[2]) / 100;
@@ -604,36 +604,36 @@ namespace io.api.innovative
                         json.data.Add("value", value.ToString());
                         json.data.Add("complete", isComplete.ToString());
                         break;
-                    case 0xCC:
+                    case CCommands.SSP_POLL_STACKING:
                         json.action = ioAction.NV200.NoteStacking;
                         break;
-                    case 0xEB:
+                    case CCommands.SSP_POLL_STACKED:
                         json.action = ioAction.NV200.NoteStacked;
                         break;
-                    case 0xE7:
+                    case CCommands.SSP_POLL_STACKER_FULL:
                         json.action = ioAction.NV200.NoteStackerFull;
                         break;
-                    case 0xEE:
+                    case CCommands.SSP_POLL_CREDIT:
                         json.action = ioAction.NV200.Credit;
                         int valu2 = GetChannelValue(m_CurrentPollResponse[2]) / 100;
                         json.data.Add("value", valu2.ToString());
                         break;
-                    case 0xED:
+                    case CCommands.SSP_POLL_REJECTING:
                         json.action = ioAction.NV200.NoteRejecting;
                         break;
-                    case 0xE3:
+                    case CCommands.SSP_POLL_CASHBOX_REMOVED:
                         json.action = ioAction.NV200.BoxRemoved;
                         break;
-                    case 0xE4:
+                    case CCommands.SSP_POLL_CASHBOX_REPLACED:
                         json.action = ioAction.NV200.BoxReplaced;
                         break;
-                    case 0xE8:
+                    case CCommands.SSP_POLL_DISABLED:
                         json.action = ioAction.NV200.Disabled;
                         break;
-                    case 0xEA:
+                    case CCommands.SSP_POLL_SAFE_JAM:
                         json.action = ioAction.NV200.SafeJam;
                         break;
-                    case 0xE9:
+                    case CCommands.SSP_POLL_UNSAFE_JAM:
                         json.action = ioAction.NV200.UnsafeJam;
                         break;
                     default:

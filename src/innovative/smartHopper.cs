@@ -460,7 +460,7 @@ namespace io.api.innovative
                 try
                 {
                     if (!Running) Connect();
-                    cmd.CommandData[0] = (byte)12;
+                    cmd.CommandData[0] = CHooperCommands.SSP_CMD_GET_SERIAL_NUMBER;
                     cmd.CommandDataLength = 0x01;
                     bool response = SendCommand(this);
                     if (response)
@@ -528,7 +528,7 @@ namespace io.api.innovative
             while (true)
             {
                 if (!SetProtocolVersion(lversion) || lversion > 20) return 6;
-                if (CommandStructure.ResponseData[0] == 0xF8)
+                if (CommandStructure.ResponseData[0] == CHooperCommands.SSP_RESPONSE_FAIL)
                 {
                     return lversion -= 1;
                 }
@@ -708,34 +708,34 @@ namespace io.api.innovative
             Running = false;
             switch (cmdByte)
             {
-                case 0xF1: jRsp.action = ioAction.SmartHopper.Reset; break;
-                case 0xE8: jRsp.action = ioAction.SmartHopper.Disabled; break;
-                case 0xDA: jRsp.action = ioAction.SmartHopper.Dispensing; Running = true; break;
-                case 0xD2: jRsp.action = ioAction.SmartHopper.Dispensed;
+                case CHooperCommands.SSP_POLL_RESET: jRsp.action = ioAction.SmartHopper.Reset; break;
+                case CHooperCommands.SSP_POLL_DISABLED: jRsp.action = ioAction.SmartHopper.Disabled; break;
+                case CHooperCommands.SSP_POLL_DISPENSING: jRsp.action = ioAction.SmartHopper.Dispensing; Running = true; break;
+                case CHooperCommands.SSP_POLL_DISPENSED: jRsp.action = ioAction.SmartHopper.Dispensed;
                     // The value comes from shared global state, not from this reply.
                     jRsp.data.Add("value", Global.HOOPER_Paid.ToString());
                     break;
-                case 0xD3: jRsp.action = ioAction.SmartHopper.CoinsLow; break;
-                case 0xD4: jRsp.action = ioAction.SmartHopper.Empty; break;
-                case 0xD5: jRsp.action = ioAction.SmartHopper.Jamed; break;
-                case 0xD6: jRsp.action = ioAction.SmartHopper.Halted; break;
+                case CHooperCommands.SSP_POLL_COINS_LOW: jRsp.action = ioAction.SmartHopper.CoinsLow; break;
+                case CHooperCommands.SSP_POLL_EMPTY: jRsp.action = ioAction.SmartHopper.Empty; break;
+                case CHooperCommands.SSP_POLL_JAMMED: jRsp.action = ioAction.SmartHopper.Jamed; break;
+                case CHooperCommands.SSP_POLL_HALTED: jRsp.action = ioAction.SmartHopper.Halted; break;
                 case 0xD7: break;
                 case 0xD8: break;
-                case 0xD9: jRsp.action = ioAction.SmartHopper.CmdTimeOut; break;
+                case CHooperCommands.SSP_POLL_TIMEOUT: jRsp.action = ioAction.SmartHopper.CmdTimeOut; break;
                 case 0xDC: break;
                 case 0xDD: break;
                 case 0xDE: break;
                 case 0xDF: break;
                 case 0xC4: break;
                 case 0xC5: break;
-                case 0xC2: jRsp.action = ioAction.SmartHopper.Emptying; Running = true; break;
-                case 0xC3: jRsp.action = ioAction.SmartHopper.Emptied; break;
+                case CHooperCommands.SSP_POLL_EMPTYING: jRsp.action = ioAction.SmartHopper.Emptying; Running = true; break;
+                case CHooperCommands.SSP_POLL_EMPTIED: jRsp.action = ioAction.SmartHopper.Emptied; break;
                 case 0xE6: jRsp.action = ioAction.SmartHopper.Fraud; break;
                 case 0xB3: Running = true; break;
                 case 0xB4: break;
                 case 0xE5: break;
-                case 0xF0: jRsp.action = ioAction.SmartHopper.ResponsOK; break;
-                case 0xF5: jRsp.action = ioAction.SmartHopper.CmdNotProcess; break;
+                case CHooperCommands.SSP_RESPONSE_OK: jRsp.action = ioAction.SmartHopper.ResponsOK; break;
+                case CHooperCommands.SSP_RESPONSE_COMMAND_CANNOT_BE_PROCESSED: jRsp.action = ioAction.SmartHopper.CmdNotProcess; break;
                 default: jRsp.action = ioAction.SmartHopper.Others; break;
             }
 
