@@ -78,13 +78,13 @@ namespace io.api
 				if (IO.Version >= IO.ATM2_0)
 				{
 					buffer[1] = (Byte)ID;
-					buffer[2] = (byte)(Cmd.Empty);
+					buffer[2] = (byte)Cmd.Empty;
 				}
 				else
 				{
 					// Older boards use a separate device ID, 0x0B, for emptying. A HOPPER_EMPTY
 					// device is registered once so its replies have a handler.
-					buffer[1] = 0x0B;
+					buffer[1] = (byte)Cmd.Empty_Ver1_0;
 					if (!IO.DeviceList.Exists(dev => dev.ID == DeviceID.HOPPER_EMPTY))
 					{
 						IO.DeviceList.Add(new Hopper() { ID = DeviceID.HOPPER_EMPTY, IO = IO });
@@ -201,7 +201,7 @@ namespace io.api
 				buffer[0] = 0xF5;
 				buffer[1] = (Byte)ID;
 				// Byte 3 stays zero, and the 32-bit value goes little-endian into bytes 4 to 7.
-				buffer[2] = 0x06;//Code
+				buffer[2] = (byte)Cmd.SetTokenAccumulation;
 
 				byte[] tokenBytes = BitConverter.GetBytes(value);
 				buffer[4] = tokenBytes[0];
@@ -230,10 +230,10 @@ namespace io.api
 					switch (dataInput[2])
 					{
 						case (int)Cmd.Empty:
-						// Case 1 is the Output reply. It and the Empty reply share the same
-						// layout: a 3-byte count, a completion flag, an error code at byte 11, and
-						// the accumulation at bytes 12 to 15.
-						case 1:
+						// The Output and Empty replies share the same layout: a 3-byte count, a
+						// completion flag, an error code at byte 11, and the accumulation at bytes
+						// 12 to 15.
+						case (int)Cmd.Output:
 							Enabled = true;
 							byte[] part = new byte[4];
 							part[0] = dataInput[3];

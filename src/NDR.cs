@@ -217,7 +217,7 @@ namespace io.api
 				ictData[1] = 0x01;
 				ictData[2] = 0x01;
 				ictData[3] = 0x00;
-				ictData[4] = 56;
+				ictData[4] = (byte)Cmd.BillDispenseUp;
 				ictData[5] = (byte)value;
 
 				ictData[6] = ioBoard.GetCheckSum(ictData);
@@ -239,7 +239,7 @@ namespace io.api
 				ictData[1] = 0x01;
 				ictData[2] = 0x01;
 				ictData[3] = 0x00;
-				ictData[4] = 57;
+				ictData[4] = (byte)Cmd.BillDispenseDown;
 				ictData[5] = (byte)value;
 
 				ictData[6] = ioBoard.GetCheckSum(ictData);
@@ -482,11 +482,11 @@ namespace io.api
 			BillDispense = 0x32,
 			BillDispenseTest = 0x33,
 			/// <summary>
-			/// Values 0x38 and 0x39 are the single-cassette dispense codes that BillDispenseFromUp
-			/// and BillDispenseFromDown send as literal numbers.
+			/// The single-cassette dispense codes that BillDispenseFromUp and BillDispenseFromDown
+			/// send.
 			/// </summary>
-			BillDisponseUp = 0x38,
-			BillDisponseDown = 0x39
+			BillDispenseUp = 0x38,
+			BillDispenseDown = 0x39
 		}
 
 		enum DispenseStatus : byte

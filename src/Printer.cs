@@ -11,7 +11,7 @@ namespace io.api
     public class Printer
     {
         /// <summary>
-        /// ESC @, sent after every paper check to reset the printer's modes.
+        /// ESC @, which resets the printer's modes: sent by Initialize and after every paper check.
         /// </summary>
         private const string RESET = ESC + "@";
         private const string ESC = "\x1B";
@@ -107,7 +107,7 @@ namespace io.api
             {
                 Port.DiscardInBuffer();
                 Port.DiscardOutBuffer();
-                Send(ESC + "@");
+                Send(RESET);
             }
         }
 

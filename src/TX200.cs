@@ -29,11 +29,8 @@ namespace io.api
         /// <returns></returns>
         public override string Enable()
         {
-            // 105 is 0b01101001, the same bits as Setting.EnableALL: Enabled, LED, NFC and QR.
-            // Buzzer stays off.
-            byte setting = 105;
-
-            return Set(setting);
+            // Enabled, LED, NFC and QR; the buzzer stays off.
+            return Set((byte)Setting.EnableALL);
         }
 
         /// <summary>
@@ -42,10 +39,7 @@ namespace io.api
         /// <returns></returns>
         public override string Disable()
         {
-            // 0 equals Setting.DisableALL.
-            byte setting = 0;
-
-            return Set(setting);
+            return Set((byte)Setting.DisableALL);
         }
 
         /// <summary>

@@ -117,7 +117,7 @@ namespace io.api
         {
             try
             {
-                byte ictByte3 = ASCII.GetBytes("S")[0];
+                byte ictByte3 = (byte)Cmd.CheckStatus;
                 byte ictByte4 = ASCII.GetBytes("0")[0];
                 byte ictByte5 = ASCII.GetBytes("0")[0];
                 byte ictByte6 = ASCII.GetBytes("0")[0];
@@ -137,7 +137,7 @@ namespace io.api
         {
             try
             {
-                byte ictByte3 = ASCII.GetBytes("I")[0];
+                byte ictByte3 = (byte)Cmd.ClearStatus;
                 byte ictByte4 = ASCII.GetBytes("0")[0];
                 byte ictByte5 = ASCII.GetBytes("0")[0];
                 byte ictByte6 = ASCII.GetBytes("0")[0];
@@ -157,7 +157,7 @@ namespace io.api
         {
             try
             {
-                byte ictByte3 = ASCII.GetBytes("I")[0];
+                byte ictByte3 = (byte)Cmd.ClearStatus;
                 byte ictByte4 = ASCII.GetBytes("0")[0];
                 byte ictByte5 = ASCII.GetBytes("0")[0];
                 byte ictByte6 = ASCII.GetBytes("0")[0];
@@ -177,7 +177,7 @@ namespace io.api
         {
             try
             {
-                byte ictByte3 = ASCII.GetBytes("I")[0];
+                byte ictByte3 = (byte)Cmd.ClearStatus;
                 byte ictByte4 = ASCII.GetBytes("0")[0];
                 byte ictByte5 = ASCII.GetBytes("0")[0];
                 byte ictByte6 = ASCII.GetBytes("0")[0];
@@ -209,7 +209,7 @@ namespace io.api
                 string vMid = ((value / 10) % 10).ToString();
                 string vLow = ((value / 1) % 10).ToString();
 
-                byte ictByte3 = ASCII.GetBytes("B")[0];
+                byte ictByte3 = (byte)Cmd.DispenseNotes;
                 byte ictByte4 = ASCII.GetBytes("0")[0];
                 byte ictByte5 = ASCII.GetBytes(vHigh)[0];
                 byte ictByte6 = ASCII.GetBytes(vMid)[0];
