@@ -28,7 +28,7 @@ namespace io.api
 			{
 				byte[] buffer = new byte[IO.DataLength];
 				buffer[0] = dataInput[0];
-				buffer[1] = (Byte)((int)dataInput[1] - 128);
+				buffer[1] = (Byte)(dataInput[1] - 128);
 				buffer[2] = dataInput[IO.IndexDataTail - 5];
 				buffer[3] = dataInput[IO.IndexDataTail - 4];
 				buffer[4] = dataInput[IO.IndexDataTail - 3];

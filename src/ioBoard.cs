@@ -90,23 +90,23 @@ namespace io.api
                     // three loops through searchBreak.
                     foreach (var tryPortName in SerialPort.GetPortNames())
                     {
-                        foreach (var baudRate2try in BaudRateList)
+                        foreach (var tryBaudRate in BaudRateList)
                         {
-                            foreach (var lengthList in LengthList)
+                            foreach (var tryLength in LengthList)
                             {
                                 try
                                 {
                                     // DataLength must be set before TestComPort, because the frame
                                     // settings are fixed while the port is tested.
-                                    DataLength = lengthList;
-                                    IndexDataTail = lengthList - 1;
+                                    DataLength = tryLength;
+                                    IndexDataTail = tryLength - 1;
                                     // 找到IO BOARD 就結束搜尋
-                                    searchBreak = TestComPort(tryPortName, baudRate2try);
+                                    searchBreak = TestComPort(tryPortName, tryBaudRate);
                                     if (searchBreak)
                                     {
                                         portName = tryPortName;
-                                        baudRate = baudRate2try;
-                                        dataLength = lengthList;
+                                        baudRate = tryBaudRate;
+                                        dataLength = tryLength;
                                         ConfigIni.WriteString("IO_BOARD", "COM", portName);
                                         ConfigIni.WriteInteger("IO_BOARD", "BAUD_RATE", baudRate);
                                         ConfigIni.WriteInteger("IO_BOARD", "DATA_LENGTH", dataLength);
@@ -310,10 +310,9 @@ namespace io.api
                 // 序列埠進入測試完成
                 Port.Close();
             }
-            catch (TimeoutException e)
+            catch (TimeoutException)
             {
                 // No answer at this speed is normal during the scan, so it is not reported.
-                string msg = e.Message;
                 Port.Close();
             }
             catch (Exception e)
@@ -358,7 +357,6 @@ namespace io.api
                 // another thread, so both take the queue's lock.
                 while (Port.IsOpen)
                 {
-                    int offset = 0;
                     while (Port.BytesToRead > 0)
                     {
                         // Stamps the arrival time of the newest byte. The parse thread later takes
@@ -368,7 +366,6 @@ namespace io.api
                         var word = (byte)Port.ReadByte();
                         lock (InputQueue)
                             InputQueue.Enqueue(word);
-                        offset++;
                     }
 
                     if (Port.BytesToRead == 0)
@@ -415,15 +412,15 @@ namespace io.api
 
                         // 切割多筆資料
                         List<byte> list = new List<byte>(_buffer);
-                        int i_index = list.IndexOf(0xF5);
+                        int i_head = list.IndexOf(0xF5);
                         // The tail search starts at the earliest position a full frame from the
                         // head could end.
-                        int i_bottom = list.IndexOf(0xFA, i_index + IndexDataTail);
+                        int i_bottom = list.IndexOf(0xFA, i_head + IndexDataTail);
                         // 雜訊資料的位置
                         List<int> noiseIndex = new List<int>();
 
                         // 無包頭資料
-                        if (i_index == -1)
+                        if (i_head == -1)
                         {
                             // 清除無包頭資料
                             List<byte> _list = new List<byte>();
@@ -445,10 +442,10 @@ namespace io.api
                                 continue;
                             }
                             // 資料長度異常
-                            else if ((i_bottom - i_index) != DataLength - 1) 
+                            else if ((i_bottom - i_head) != DataLength - 1) 
                             {
                                 // CCD 在某些條碼下會出現長度為50以上的問題 還是不敢拿掉
-                                if (list[i_index + 1] == 0x93 && ((i_bottom - i_index) == Reader.DataLengthExtend - 1))
+                                if (list[i_head + 1] == 0x93 && ((i_bottom - i_head) == Reader.DataLengthExtend - 1))
                                 {
                                     // 資料正常 不做後續動作
                                 }
@@ -456,13 +453,13 @@ namespace io.api
                                 {
                                     // A bad span is marked so its bytes are removed from the queue
                                     // below and never parsed.
-                                    for (int i = i_index; i <= i_bottom; i++)
+                                    for (int i = i_head; i <= i_bottom; i++)
                                     {
                                         noiseIndex.Add(i);
                                     }
-                                    int len = i_bottom - i_index + 1;
+                                    int len = i_bottom - i_head + 1;
                                     byte[] temp = new byte[len];
-                                    list.CopyTo(i_index, temp, 0, len);
+                                    list.CopyTo(i_head, temp, 0, len);
                                     var log4noise = string.Format("資料長度異常->{0} 共 {1} Bytes"
                                                                 , BitConverter.ToString(temp),len.ToString());
                                     Debug.WriteLine(log4noise, "雜訊");
@@ -479,7 +476,7 @@ namespace io.api
                                 for (int i = 0; i <= i_bottom; i++)
                                 {
                                     byte temp = InputQueue.Dequeue();
-                                    if (i < i_index || noiseIndex.Contains(i))
+                                    if (i < i_head || noiseIndex.Contains(i))
                                     {
                                         continue;
                                     }
@@ -488,7 +485,7 @@ namespace io.api
                                 }
                             if (data.Count > 0)
                             {
-                                var arg = new DataThreadArgument() {Data = data,ReciveTime=DataReceiveTime };
+                                var arg = new DataThreadArgument() {Data = data,ReceiveTime=DataReceiveTime };
 
                                 // Each frame gets its own thread, so callbacks from different
                                 // frames may come out of order.
@@ -537,7 +534,7 @@ namespace io.api
         struct DataThreadArgument
         {
             public List<byte> Data;
-            public DateTime ReciveTime;
+            public DateTime ReceiveTime;
         }
         private void DataParseProc(object arg)
         {
@@ -545,7 +542,7 @@ namespace io.api
             {
                 DataThreadArgument thrdArgData = (DataThreadArgument)arg;
                 List<byte> data = thrdArgData.Data;
-                DataReceiveTime = thrdArgData.ReciveTime;
+                DataReceiveTime = thrdArgData.ReceiveTime;
                 // A 0x80 command byte marks an encrypted frame. A non-zero byte 2 selects the IV
                 // index, and bytes 4 to 19 are decrypted in place.
                 if (data[1] == 0x80)
@@ -595,7 +592,7 @@ namespace io.api
                     callBackEvent(json);
 
                 var logData2 = BitConverter.ToString(data.ToArray()).Replace('-', ' ');
-                this.Log.Write(logData2, timeTicks:thrdArgData.ReciveTime.Ticks);
+                this.Log.Write(logData2, timeTicks:thrdArgData.ReceiveTime.Ticks);
 
             }
             catch (Exception e)
@@ -704,10 +701,10 @@ namespace io.api
         /// </summary>
         public string hello(int ivIndex=-1)
         {
-            string retuenMsg;
+            string returnMsg;
             try
             {
-                retuenMsg = Hello(ivIndex);
+                returnMsg = Hello(ivIndex);
                 int timeOut = 100000;
                 // After hello, spins for up to 100000 yields until the board reports a product
                 // type.
@@ -717,9 +714,9 @@ namespace io.api
             catch (Exception e)
             {
                 CatchException(e, MethodBase.GetCurrentMethod(), ivIndex);
-                retuenMsg = e.Message;
+                returnMsg = e.Message;
             }
-            return SendEvent(retuenMsg,ivIndex);
+            return SendEvent(returnMsg,ivIndex);
         }
 
         public string enable()

@@ -308,7 +308,7 @@ namespace io.api
                 if (!On)
                     d[1] = (byte)Cmd.TurnOffComponent;
 
-                int bing = 0;
+                int mask = 0;
 
                 if (ComponentList == null)
                 {
@@ -316,12 +316,12 @@ namespace io.api
                 }
                 foreach (ioComponent.Flag comp in ComponentList)
                 {
-                    bing |= (ushort)comp;
+                    mask |= (ushort)comp;
                 }
 
                 // GetBytes on an int produces 4 little-endian bytes, so d[2..5] are written. Only
                 // the low two bytes carry the ushort flags; the upper two are always zero.
-                Byte[] b = BitConverter.GetBytes(bing);
+                Byte[] b = BitConverter.GetBytes(mask);
                 Array.Copy(b, 0, d, 2, b.Length);
 
                 d[IndexDataTail - 1] = ioBoard.GetCheckSum(d);
@@ -520,9 +520,8 @@ namespace io.api
                         }
                         else if (dataInput[2] != 0x00 && dataInput[3] == 0x00 && dataInput[4] == 0x03 && dataInput[5] == 0x03)
                         {
-                            byte ivInex = dataInput[2];
                             jsonReply.action = ioAction.MCU.Reset;
-                            jsonReply.data.Add("iv_index", ivInex.ToString());
+                            jsonReply.data.Add("iv_index", dataInput[2].ToString());
                         }
                         break;
                     case Cmd.CheckComponent:
@@ -609,10 +608,9 @@ namespace io.api
                                     int.Parse(jsonReply.data["milli_second"]) * 4
                                     );
 
-                                TimeSpan delta = new TimeSpan(23, 59, 59);
                                 // Gaps are PC time minus board time, in seconds. A positive value
                                 // means the board clock is behind.
-                                delta = DataSendTime - mcuDT;
+                                TimeSpan delta = DataSendTime - mcuDT;
 
                                 jsonReply.data.Add("time_gap_send", delta.TotalSeconds.ToString("F3"));
                                 delta = DataReceiveTime - mcuDT;
