@@ -240,7 +240,7 @@ namespace io.api
 							part[1] = dataInput[4];
 							part[2] = dataInput[5];
 							uint tokenCount = BitConverter.ToUInt32(part, 0);
-							bool empty = dataInput[6] == 0x00;
+							bool completed = dataInput[6] == 0x00;
 							MCU.ErrorCode errorcode = (MCU.ErrorCode)dataInput[11];
 
 							byte[] tokenAccumulationArray = new byte[4];
@@ -252,7 +252,7 @@ namespace io.api
 
 							reply.action = ioAction.TokenOut.Output;
 							reply.data.Add("value", tokenCount.ToString());
-							reply.data.Add("completed", empty.ToString());
+							reply.data.Add("completed", completed.ToString());
 							reply.data.Add("token_accumulation", TokenAccumulation.ToString());
 							reply.data.Add("error_code", errorcode.ToString());
 							reply.data.Add("token_leak", errorcode.HasFlag(MCU.ErrorCode.TOKEN_LEAK).ToString());

@@ -340,9 +340,8 @@ namespace io.api
 				int dataLen = dataInput[3] + 6;
 				byte[] nData = new byte[dataLen];
 				Array.Copy(dataInput, 2, nData, 0, nData.Length);
-				var input6 = GetIoSubData(dataInput, 2, IO.DataLength - 8);
-				string input66 = BitConverter.ToString(input6).Replace("-", " ");
-				reply.data.Add("io_sub_data", input66);
+				var ioSubData = GetIoSubData(dataInput, 2, IO.DataLength - 8);
+				reply.data.Add("io_sub_data", BitConverter.ToString(ioSubData).Replace("-", " "));
 
 				// The last inner byte is the checksum over all the bytes before it. On a mismatch
 				// the reply still returns with success true, only the action changes to 168.
@@ -415,18 +414,18 @@ namespace io.api
 									case 13:
 										reply.action = ioAction.NoteOut.NdrPollStatus;
 										reply.data.Add("id", nData[5].ToString());
-										Status goal;
+										Status status;
 										// Status bytes sit at odd offsets 7 to 17. The newest one
 										// also sets Enabled, which is true only when it is Normal.
-										goal = ((Status)nData[7]); reply.data.Add("new", goal.ToString());
-										if (goal == Status.Normal) Enabled = true;
+										status = (Status)nData[7]; reply.data.Add("new", status.ToString());
+										if (status == Status.Normal) Enabled = true;
 										else Enabled = false;
 
-										goal = ((Status)nData[9]); reply.data.Add("past_1", goal.ToString());
-										goal = ((Status)nData[11]); reply.data.Add("past_2", goal.ToString());
-										goal = ((Status)nData[13]); reply.data.Add("past_3", goal.ToString());
-										goal = ((Status)nData[15]); reply.data.Add("past_4", goal.ToString());
-										goal = ((Status)nData[17]); reply.data.Add("past_5", goal.ToString());
+										status = (Status)nData[9]; reply.data.Add("past_1", status.ToString());
+										status = (Status)nData[11]; reply.data.Add("past_2", status.ToString());
+										status = (Status)nData[13]; reply.data.Add("past_3", status.ToString());
+										status = (Status)nData[15]; reply.data.Add("past_4", status.ToString());
+										status = (Status)nData[17]; reply.data.Add("past_5", status.ToString());
 										break;
 								}
 								break;

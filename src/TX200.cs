@@ -52,32 +52,32 @@ namespace io.api
             try
             {
                 //封包
-                byte[] packeges = new byte[IO.DataLength];
+                byte[] packet = new byte[IO.DataLength];
 
                 // The layout is 0xF5 header, device ID, command, then payload from index 3. Four
                 // stamp bytes sit at IndexDataTail-5..-2, the checksum at IndexDataTail-1 and 0xFA
                 // at IndexDataTail. The stamp must be written before the checksum so GetCheckSum
                 // sees the final bytes.
-                packeges[0] = 0xF5;
-                packeges[1] = (byte)ID;
-                packeges[2] = (byte)Card.Setting;
-                packeges[3] = setting;
+                packet[0] = 0xF5;
+                packet[1] = (byte)ID;
+                packet[2] = (byte)Card.Setting;
+                packet[3] = setting;
 
                 //stamp
-                SetTimeStamp(ref packeges, IO.IndexDataTail - 5);
+                SetTimeStamp(ref packet, IO.IndexDataTail - 5);
 
                 //check sum
-                packeges[IO.IndexDataTail - 1] = ioBoard.GetCheckSum(packeges);
+                packet[IO.IndexDataTail - 1] = ioBoard.GetCheckSum(packet);
 
-                //packege tail
-                packeges[IO.IndexDataTail] = 0xFA;
+                //packet tail
+                packet[IO.IndexDataTail] = 0xFA;
 
                 //write
-                lock (IO.Port) IO.Port.Write(packeges, 0, packeges.Length);
+                lock (IO.Port) IO.Port.Write(packet, 0, packet.Length);
 
                 // Returns the dash-separated hex of the bytes sent. On failure the exception
                 // message is returned instead.
-                string str = BitConverter.ToString(packeges);
+                string str = BitConverter.ToString(packet);
 
                 Log.Write(str);
 
@@ -103,16 +103,16 @@ namespace io.api
             try
             {
                 //封包
-                byte[] packeges = new byte[IO.DataLength];
+                byte[] packet = new byte[IO.DataLength];
 
-                packeges[0] = 0xF5;
-                packeges[1] = (byte)ID;
-                packeges[2] = (byte)Card.WriteData;
+                packet[0] = 0xF5;
+                packet[1] = (byte)ID;
+                packet[2] = (byte)Card.WriteData;
 
                 // Payload starts at index 3. Null data throws and ends in the catch below.
                 for (int i = 0; i < data.Length; i++)
                 {
-                    packeges[3 + i] = data[i];
+                    packet[3 + i] = data[i];
 
                     // The check runs after the copy, so the byte landing at IndexDataTail-5 is
                     // then replaced by the stamp. Longer data is cut there.
@@ -123,18 +123,18 @@ namespace io.api
                 }
 
                 //stamp
-                SetTimeStamp(ref packeges, IO.IndexDataTail - 5);
+                SetTimeStamp(ref packet, IO.IndexDataTail - 5);
 
                 //check sum
-                packeges[IO.IndexDataTail - 1] = ioBoard.GetCheckSum(packeges);
+                packet[IO.IndexDataTail - 1] = ioBoard.GetCheckSum(packet);
 
-                //packege tail
-                packeges[IO.IndexDataTail] = 0xFA;
+                //packet tail
+                packet[IO.IndexDataTail] = 0xFA;
 
                 //write
-                lock (IO.Port) IO.Port.Write(packeges, 0, packeges.Length);
+                lock (IO.Port) IO.Port.Write(packet, 0, packet.Length);
 
-                string str = BitConverter.ToString(packeges);
+                string str = BitConverter.ToString(packet);
 
                 Log.Write(str);
 

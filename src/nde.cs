@@ -413,9 +413,9 @@ namespace io.api
                         case Cmd.DispenseNotesReply: // DISPENSE NOTES Command Reply
                             jsonReply.action = ioAction.NoteOut.NdeNoteOut;
                             // The dispensed count is 3 ASCII digits taken from ICT bytes 5 to 7.
-                            byte[] valueX = new byte[3];
-                            Array.Copy(ictData, 5, valueX, 0, valueX.Length);
-                            jsonReply.data.Add("value", ASCII.GetString(valueX));
+                            byte[] digits = new byte[3];
+                            Array.Copy(ictData, 5, digits, 0, digits.Length);
+                            jsonReply.data.Add("value", ASCII.GetString(digits));
                             if (AutoCheck)
                                 CheckStatus();
                             break;
