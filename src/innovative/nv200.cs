@@ -261,9 +261,8 @@ namespace io.api.innovative
                         uint ssn = (uint)cmd.ResponseData[1] << 24;
                         ssn += (uint)cmd.ResponseData[2] << 16;
                         ssn += (uint)cmd.ResponseData[3] << 8;
-                        ssn += (uint)cmd.ResponseData[4];
-                        string value = ssn.ToString().PadLeft(7, '0');
-                        serialNumber = value;
+                        ssn += cmd.ResponseData[4];
+                        serialNumber = ssn.ToString().PadLeft(7, '0');
                     }
                 }
             }
@@ -615,8 +614,8 @@ namespace io.api.innovative
                         break;
                     case CCommands.SSP_POLL_CREDIT:
                         json.action = ioAction.NV200.Credit;
-                        int valu2 = GetChannelValue(m_CurrentPollResponse[2]) / 100;
-                        json.data.Add("value", valu2.ToString());
+                        int credit = GetChannelValue(m_CurrentPollResponse[2]) / 100;
+                        json.data.Add("value", credit.ToString());
                         break;
                     case CCommands.SSP_POLL_REJECTING:
                         json.action = ioAction.NV200.NoteRejecting;

@@ -76,12 +76,12 @@ namespace io.api.innovative
                 // disturb it. The scan is reported as a success without probing.
                 if (Running) { MessageCallBack(Messages.ComScan, true); return this; }
 
-                var sSSPComs = new List<string>(System.IO.Ports.SerialPort.GetPortNames());
+                var ports = new List<string>(System.IO.Ports.SerialPort.GetPortNames());
                 // Sorting and then reversing tries the names in descending order, so COM9 comes
                 // before COM10 and COM1, since the sort is by string.
-                sSSPComs.Sort();
-                sSSPComs.Reverse();
-                foreach (var testPort in sSSPComs)
+                ports.Sort();
+                ports.Reverse();
+                foreach (var testPort in ports)
                 {
                     var success = TestComPort(testPort, retry, msTimeOut);
                     if (success)
@@ -256,38 +256,38 @@ namespace io.api.innovative
             try
             {
                 //create with lenght of denomination
-                short[] payout1Array = new short[NumberOfChannels];
-                payout1Array[0] = coin1;
-                payout1Array[1] = coin5;
-                payout1Array[2] = coin10;
+                short[] coinCounts = new short[NumberOfChannels];
+                coinCounts[0] = coin1;
+                coinCounts[1] = coin5;
+                coinCounts[2] = coin10;
 
-                byte noteType = 0;
+                byte channelCount = 0;
                 // Each requested channel takes 9 bytes: a 2-byte count, a 4-byte coin value and a
-                // 3-character currency. Example: coin1 = 2, coin5 = 0 and coin10 = 1 give noteType
-                // 2 and lenghtCount 18.
+                // 3-character currency. Example: coin1 = 2, coin5 = 0 and coin10 = 1 give
+                // channelCount 2 and length 18.
                 byte[] DATA = new byte[9 * NumberOfChannels];
                 int index = 0;
 
-                byte lenghtCount = 0;
+                byte length = 0;
 
                 for (int i = 0; i < NumberOfChannels; i++)
                 {
                     try
                     {
-                        if (payout1Array[i] != 0)
+                        if (coinCounts[i] != 0)
                         {
-                            noteType++;
-                            lenghtCount += 9;
-                            byte[] dataLength = CHooperHelpers.ConvertInt16ToBytes(payout1Array[i]);
-                            DATA[index++] = (byte)dataLength[0];
-                            DATA[index++] = (byte)dataLength[1];
+                            channelCount++;
+                            length += 9;
+                            byte[] bytes = CHooperHelpers.ConvertInt16ToBytes(coinCounts[i]);
+                            DATA[index++] = bytes[0];
+                            DATA[index++] = bytes[1];
 
                             HooperChannelData unitData = UnitDataList[i];
-                            dataLength = CHooperHelpers.ConvertInt32ToBytes(unitData.Value);
-                            DATA[index++] = (byte)dataLength[0];
-                            DATA[index++] = (byte)dataLength[1];
-                            DATA[index++] = (byte)dataLength[2];
-                            DATA[index++] = (byte)dataLength[3];
+                            bytes = CHooperHelpers.ConvertInt32ToBytes(unitData.Value);
+                            DATA[index++] = bytes[0];
+                            DATA[index++] = bytes[1];
+                            DATA[index++] = bytes[2];
+                            DATA[index++] = bytes[3];
                             DATA[index++] = (byte)unitData.Currency[0];
                             DATA[index++] = (byte)unitData.Currency[1];
                             DATA[index++] = (byte)unitData.Currency[2];
@@ -300,9 +300,8 @@ namespace io.api.innovative
                     }
                 }
 
-                // noteType is the number of channels packed above, not a coin type. DATA may be
-                // longer than lenghtCount, and only that many bytes are meaningful.
-                success = PayoutByDenomination(noteType, DATA, lenghtCount, this);
+                // DATA may be longer than length, and only that many bytes are meaningful.
+                success = PayoutByDenomination(channelCount, DATA, length, this);
             }
             catch (Exception e)
             {
@@ -327,20 +326,20 @@ namespace io.api.innovative
                 // Converts to hundredths by string work, so no floating-point rounding happens:
                 // "12.5" becomes 1250, "12" becomes 1200 and "12.345" becomes 1234, because extra
                 // digits are cut off, not rounded.
-                var spll = amount.Split('.');
-                string amt = "";
-                int amt2 = 0;
-                if (spll.Length > 1)
+                var parts = amount.Split('.');
+                string digits = "";
+                int hundredths = 0;
+                if (parts.Length > 1)
                 {
-                    if (spll[1].Length == 1) spll[1] = spll[1] + "0";
-                    else if (spll[1].Length > 2) spll[1] = spll[1].Substring(0, 2);
-                    amt += spll[0] + spll[1];
+                    if (parts[1].Length == 1) parts[1] = parts[1] + "0";
+                    else if (parts[1].Length > 2) parts[1] = parts[1].Substring(0, 2);
+                    digits += parts[0] + parts[1];
                 }
-                else amt += spll[0] + "00";
+                else digits += parts[0] + "00";
 
                 try
                 {
-                    amt2 = int.Parse(amt);
+                    hundredths = int.Parse(digits);
                 }
                 catch (Exception e)
                 {
@@ -350,7 +349,7 @@ namespace io.api.innovative
                 }
 
                 // A zero or negative total is never sent, and the method returns false.
-                if (amt2 > 0) success = PayoutAmount(amt2, currency, this);
+                if (hundredths > 0) success = PayoutAmount(hundredths, currency, this);
             }
             catch (Exception e)
             {
@@ -467,12 +466,11 @@ namespace io.api.innovative
                     {
                         // ResponseData[1..4] hold a big-endian 32-bit value. Example: bytes 00 01
                         // E2 40 give 123456, which is padded to "0123456".
-                        uint SerialNumber = (uint)cmd.ResponseData[1] << 24;
-                        SerialNumber += (uint)cmd.ResponseData[2] << 16;
-                        SerialNumber += (uint)cmd.ResponseData[3] << 08;
-                        SerialNumber += (uint)cmd.ResponseData[4];
-                        string result = SerialNumber.ToString().PadLeft(7, '0');
-                        this.SerialNumber = result;
+                        uint number = (uint)cmd.ResponseData[1] << 24;
+                        number += (uint)cmd.ResponseData[2] << 16;
+                        number += (uint)cmd.ResponseData[3] << 8;
+                        number += cmd.ResponseData[4];
+                        SerialNumber = number.ToString().PadLeft(7, '0');
                     }
                     SSPComms.CloseComPort();
                 }
@@ -663,7 +661,7 @@ namespace io.api.innovative
         }
         public void CmdCallBack(string text)
         {
-            var jRsp = ParseCHopper(cmd.CommandData[0]); ;
+            var jRsp = ParseCHopper(cmd.CommandData[0]);
             jRsp.data.Add("message", text);
             Log.Write(JsonConvert.SerializeObject(jRsp, Formatting.Indented));
             var json = JsonConvert.SerializeObject(jRsp);
