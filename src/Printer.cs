@@ -129,10 +129,10 @@ namespace io.api
 
         /// <summary>
         /// Resends the query every msecRetry ms until any byte arrives, then reads whatever is
-        /// buffered. After mescTimeout ms the worker task is told to stop, and it has ended before
+        /// buffered. After msecTimeout ms the worker task is told to stop, and it has ended before
         /// this returns.
         /// </summary>
-        private byte[] Query(string query, int msecRetry = 50, int mescTimeout = 200)
+        private byte[] Query(string query, int msecRetry = 50, int msecTimeout = 200)
         {
             if (Port.IsOpen)
                 Port.DiscardInBuffer();
@@ -155,7 +155,7 @@ namespace io.api
                 };
             });
             task.Start();
-            if (!task.Wait(mescTimeout))
+            if (!task.Wait(msecTimeout))
             {
                 cancel.Cancel();
                 task.Wait();

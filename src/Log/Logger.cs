@@ -114,11 +114,10 @@ namespace Log
                     sw.WriteLine(message);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Write errors are swallowed here, so opening or writing the file never throws to
                 // the caller.
-                string err = ex.Message;
             }
         }
 
@@ -154,9 +153,8 @@ namespace Log
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string err = ex.Message;
             }
         }
 
@@ -218,9 +216,8 @@ namespace Log
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string err = ex.Message;
             }
         }
 

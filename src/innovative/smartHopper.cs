@@ -13,7 +13,7 @@ namespace io.api.innovative
     /// <summary>
     /// Drives the SMART Hopper over SSP, and reports every step to the host as JSON through
     /// callBackEvent. Each public operation connects if needed, does its work, then polls in
-    /// HooperLoop until the device leaves a busy state and the port is closed.
+    /// HopperLoop until the device leaves a busy state and the port is closed.
     /// </summary>
     public class smartHopper : CHopper
     {
@@ -167,9 +167,9 @@ namespace io.api.innovative
             {
                 CatchException(e, MethodBase.GetCurrentMethod());
             }
-            // HooperLoop runs even after an exception, so the host still gets a poll result and a
+            // HopperLoop runs even after an exception, so the host still gets a poll result and a
             // level report, and the port is closed.
-            HooperLoop();
+            HopperLoop();
             return this;
         }
 
@@ -186,7 +186,7 @@ namespace io.api.innovative
             {
                 CatchException(e, MethodBase.GetCurrentMethod());
             }
-            HooperLoop();
+            HopperLoop();
             return this;
         }
 
@@ -195,7 +195,7 @@ namespace io.api.innovative
             OutputWriteLog(MethodBase.GetCurrentMethod());
             Connect();
 
-            HooperLoop();
+            HopperLoop();
             return this;
         }
 
@@ -221,7 +221,7 @@ namespace io.api.innovative
             {
                 CatchException(e, MethodBase.GetCurrentMethod(), coin, amount, currency);
             }
-            HooperLoop();
+            HopperLoop();
             return this;
         }
 
@@ -240,7 +240,7 @@ namespace io.api.innovative
             {
                 CatchException(e, MethodBase.GetCurrentMethod(), coin, amount, currency);
             }
-            HooperLoop();
+            HopperLoop();
             return this;
         }
 
@@ -307,7 +307,7 @@ namespace io.api.innovative
             {
                 CatchException(e, MethodBase.GetCurrentMethod(), coin1, coin5, coin10);
             }
-            HooperLoop();
+            HopperLoop();
             return success;
         }
 
@@ -355,7 +355,7 @@ namespace io.api.innovative
             {
                 CatchException(e, MethodBase.GetCurrentMethod(), amount, currency);
             }
-            HooperLoop();
+            HopperLoop();
             return success;
 
         }
@@ -389,7 +389,7 @@ namespace io.api.innovative
         /// dispensing, emptying and 0xB3 keep it true, and every other event clears it. The first
         /// poll has no delay, and later polls are spaced 500 ms apart.
         /// </summary>
-        private void HooperLoop()
+        private void HopperLoop()
         {
             do
             {
@@ -494,7 +494,7 @@ namespace io.api.innovative
                 {
                     CommandStructure.EncryptionStatus = true;
 
-                    var maxPVersion = HooperFindMaxProtocolVersion();
+                    var maxPVersion = FindMaxProtocolVersion();
                     // Protocols below 6 are refused, and the attempt ends without retrying.
                     if (maxPVersion >= 6) SetProtocolVersion(maxPVersion, this);
                     else
@@ -520,7 +520,7 @@ namespace io.api.innovative
         /// Steps the protocol version up from 6 until the device answers 0xF8, then returns the
         /// last version it accepted. If a send fails or the version passes 20, it returns 6.
         /// </summary>
-        private byte HooperFindMaxProtocolVersion()
+        private byte FindMaxProtocolVersion()
         {
             byte lversion = 6;
             while (true)
@@ -572,7 +572,7 @@ namespace io.api.innovative
                 case Messages.ComScan:
                     {
                         // ParseCHopper also sets Running from the byte it is given, so reporting a
-                        // message can change whether HooperLoop keeps polling.
+                        // message can change whether HopperLoop keeps polling.
                         jRsp = ParseCHopper(cmd.CommandData[0]);
                         jRsp.action = ioAction.SmartHopper.ComPortScan;
                         jRsp.data.Add("port_name", CommandStructure.ComPort);
@@ -702,7 +702,7 @@ namespace io.api.innovative
 
             jRsp.data.Add("cmd_byte", cmdByte.ToString("X2"));
             // Running is cleared on every parse and set again only for the busy events below. This
-            // drives when HooperLoop exits.
+            // drives when HopperLoop exits.
             Running = false;
             switch (cmdByte)
             {
